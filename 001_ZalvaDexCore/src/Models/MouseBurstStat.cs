@@ -1,7 +1,7 @@
 namespace ZalvaDex.Core.Models;
 
 /// <summary>Per-burst statistics captured when a rapid-fire cluster is segmented.</summary>
-public class MouseBurstStat
+public partial class MouseBurstStat
 {
     public int EventCount { get; set; }
     public double Cv { get; set; }

@@ -1,6 +1,6 @@
 namespace ZalvaDex.Core.Models;
 
-public class MouseBurstStat
+public partial class MouseBurstStat
 {
     public double StartMs { get; set; }
     public double EndMs { get; set; }

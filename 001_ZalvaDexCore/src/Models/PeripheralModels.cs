@@ -65,7 +65,7 @@ public class PeripheralEntry
     public string? CollectionDetail { get; set; }
 }
 
-public class ProcessInfo
+public partial class ProcessInfo
 {
     public string Name { get; set; } = "";
     public int Pid { get; set; }

@@ -1,6 +1,6 @@
 namespace ZalvaDex.Core.Models;
 
-public class ProcessInfo
+public partial class ProcessInfo
 {
     /// <summary>
     /// Stored as a string rather than the numeric process id.

@@ -76,3 +76,12 @@ public sealed class WeightContribution
     public bool Counted { get; set; }
     public string? CollapsedInto { get; set; }
 }
+
+/// <summary>How a whole verdict's weight was summed: each flag's contribution, and whether the
+/// coverage-only cap cut the total.</summary>
+public sealed class VerdictWeightDerivation
+{
+    public List<WeightContribution> Contributions { get; set; } = new();
+    public bool CoverageOnlyCapApplied { get; set; }
+    public int CoverageOnlyCapCeiling { get; set; }
+}

@@ -7,7 +7,7 @@ namespace ZalvaDex.Core.Services;
     reason:
       "Shadow mode with no labelled positive and, on non-NVIDIA hardware, no reader at all. " +
       "Calibrating against an unlabelled distribution is this project's standing route to a false accusation, and building the missing readers first would only widen a distribution nobody is reading.",
-    unblockEvidence:
+    unfreeze:
       "A confirmed driver-level texture-override case, or a fleet policy that makes a non-default profile a violation on its own.")]
 public static class GpuDriverProfileAnalyzer
 {

@@ -69,7 +69,7 @@ public static class RecoilControlSeparator
         bool directionalOk = directionality > calibration.MaxCleanHeldDirectionality;
 
         var state = magnitudeOk && directionalOk
-            ? RecoilAssessmentState.Possible
+            ? RecoilAssessmentState.Track
             : RecoilAssessmentState.Clean;
 
         return new RecoilControlAssessment(state, string.Empty, excess, directionality);

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using ZalvaDex.Core.Constants;
 using ZalvaDex.Core.Models;
 using ZalvaDex.Desktop.Interop;
 

@@ -1,0 +1,11 @@
+using ZalvaDex.Core.Models;
+
+namespace ZalvaDex.Core.Services;
+
+/// <summary>
+/// Collects this machine's hardware fingerprint.
+/// </summary>
+public interface IHardwareFingerprinter
+{
+    HardwareFingerprint Collect();
+}
