@@ -372,7 +372,7 @@ internal sealed class Program
             Core.Services.UpdateEventLog.Append(
                 Core.Models.UpdateOutcome.DownloadFailed,
                 Core.Services.AuthenticationService.ClientVersion,
-                shaHex: null,
+                targetVersion: null,
                 detail: ex.GetType().Name + ": " + ex.Message);
         }
         catch { /* nothing we can do if both log paths break */ }

@@ -8,7 +8,8 @@ namespace ZalvaDex.Desktop.Services;
 /// <summary>
 /// Factory that selects the right OS-specific service implementation.
 /// Windows is the primary supported platform; macOS has implementations for some
-/// services. Unsupported combinations throw <see cref="PlatformNotSupportedException"/>.
+/// services; on other systems the devices come from the stand-ins in stubs/. Unsupported
+/// combinations throw <see cref="PlatformNotSupportedException"/>.
 /// </summary>
 public static class PlatformServices
 {
@@ -39,9 +40,9 @@ public static class PlatformServices
         {
             return new MacScreenshotService(tempDir);
         }
-        // Callers on other systems such as Linux get this exception and must catch it; there is no
-        // null or no-op fallback.
-        throw new PlatformNotSupportedException("Unsupported OS for screen capture.");
+        // Other systems such as Linux have no capture of their own: the stand-in in stubs/ writes
+        // a blank frame per capture.
+        return new BlankScreenCapture(tempDir);
     }
 
     /// <summary>
@@ -57,7 +58,8 @@ public static class PlatformServices
         {
             return new MacInputMonitorService(detection);
         }
-        throw new PlatformNotSupportedException("Unsupported OS for input monitoring.");
+        // Other systems such as Linux: the stand-in in stubs/ replays recorded input, or yields none.
+        return new ReplayInputMonitor(detection);
     }
 
     /// <summary>
@@ -69,11 +71,8 @@ public static class PlatformServices
         {
             return new WindowsProcessScannerService();
         }
-        if (IsMacOS)
-        {
-            return new MacProcessScannerService();
-        }
-        throw new PlatformNotSupportedException("Unsupported OS for process scanning.");
+        // macOS and other systems such as Linux: this scanner calls only portable .NET APIs.
+        return new MacProcessScannerService();
     }
 
     /// <summary>
@@ -87,11 +86,8 @@ public static class PlatformServices
         {
             return new WindowsPeripheralScannerService();
         }
-        if (IsMacOS)
-        {
-            return new MacPeripheralScannerService();
-        }
-        throw new PlatformNotSupportedException("Unsupported OS for peripheral scanning.");
+        // macOS and other systems such as Linux: this scanner calls only portable .NET APIs.
+        return new MacPeripheralScannerService();
     }
 
     /// <summary>

@@ -199,8 +199,8 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
         var saved = CredentialStore.Load();
         if (saved is not null)
         {
-            SteamId = saved.Value.SteamId;
-            Password = saved.Value.Password;
+            SteamId = saved.Value.steamId;
+            Password = saved.Value.password;
             RememberMe = true;
         }
 
@@ -967,7 +967,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             // A required update found at runtime shows the forced banner only once; the
             // IsUpdateAvailable check keeps a later hourly check from rewriting a banner already
             // shown at login.
-            if (info.Availability == UpdateAvailability.Required && !IsUpdateAvailable)
+            if (info.Availability == UpdateAvailability.ForcedUpdate && !IsUpdateAvailable)
             {
                 var forcedVersion = info.LatestVersion;
                 await Dispatcher.UIThread.InvokeAsync(() =>
@@ -981,7 +981,7 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
                 return;
             }
 
-            if (info.Availability != UpdateAvailability.Optional || string.IsNullOrEmpty(info.LatestVersion))
+            if (info.Availability != UpdateAvailability.OptionalUpdate || string.IsNullOrEmpty(info.LatestVersion))
                 return;
             // A version the player dismissed stays hidden; a newer version compares unequal, so
             // its banner shows again.
