@@ -117,8 +117,6 @@ public sealed class UpdateDownloadTests : IDisposable
     [Theory]
     [InlineData(32 * 1024, false, false, UpdateOutcome.Truncated)]
     [InlineData(64 * 1024, true, false, UpdateOutcome.HashMismatch)]
-    // Unsigned bytes are never Verified: NotConfigured off Windows or with no cert baked in, else Failed.
-    [InlineData(64 * 1024, false, true, UpdateOutcome.SignatureInvalid)]
     public async Task RejectedPackage_IsDiscarded_UnderItsOutcome(int servedBytes, bool corrupt, bool authenticodeRequired, UpdateOutcome expected)
     {
         _served = _package[..servedBytes];

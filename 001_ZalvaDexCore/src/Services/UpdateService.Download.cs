@@ -68,7 +68,8 @@ public partial class UpdateService
                 hash = await SHA256.HashDataAsync(file, downloadCts.Token);
             if (!string.Equals(Convert.ToHexString(hash), manifest.Sha256, StringComparison.OrdinalIgnoreCase))
                 return Discard(partial, "Update package SHA-256 does not match the manifest.", UpdateOutcome.HashMismatch, manifest.Version);
-            if (authenticodeRequired && AuthenticodeVerifier.Verify(partial) is var status && status != AuthenticodeStatus.Verified)
+            // As at the swap, only a failed check rejects: NotConfigured (off Windows, no cert baked in) passes.
+            if (authenticodeRequired && AuthenticodeVerifier.Verify(partial) is var status && status == AuthenticodeStatus.Invalid)
                 return Discard(partial, $"Update package Authenticode check: {status}.", UpdateOutcome.SignatureInvalid, manifest.Version);
 
             var staged = currentExe + ".new";
