@@ -106,7 +106,7 @@ public static class AuthenticodeVerifier
         new("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
 
     [SupportedOSPlatform("windows")]
-    private static int InvokeWinVerifyTrust(string filePath)
+    public static int InvokeWinVerifyTrust(string filePath)
     {
         // Heap-allocate the WINTRUST_FILE_INFO block — StructureToPtr is not stackalloc-friendly.
         var fileInfo = new WINTRUST_FILE_INFO
@@ -124,32 +124,41 @@ public static class AuthenticodeVerifier
             // The path string is marshalled into the block; with fDeleteOld false nothing
             // previously stored there is released first.
             Marshal.StructureToPtr(fileInfo, fileInfoPtr, fDeleteOld: false);
-
-            var data = new WINTRUST_DATA
-            {
-                cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
-                pPolicyCallbackData = IntPtr.Zero,
-                pSIPClientData = IntPtr.Zero,
-                dwUIChoice = 2u,           // WTD_UI_NONE — no dialogs
-                fdwRevocationChecks = 0u,  // WTD_REVOKE_NONE — OCSP timeout mustn't break headless checks
-                dwUnionChoice = 1u,        // WTD_CHOICE_FILE
-                pFile = fileInfoPtr,
-                dwStateAction = 0u,        // one-shot, no state
-                hWVTStateData = IntPtr.Zero,
-                pwszURLReference = null,
-                dwProvFlags = 0u,
-                dwUIContext = 0u,
-            };
-
-            var actionId = WINTRUST_ACTION_GENERIC_VERIFY_V2;
-            // Returns 0 on success or an HRESULT; VerifyWindows accepts 0 and CERT_E_UNTRUSTEDROOT
-            // only.
-            return WinVerifyTrust(IntPtr.Zero, ref actionId, ref data);
+            return InvokeWinVerifyTrust(1u, fileInfoPtr); // WTD_CHOICE_FILE
         }
         finally
         {
             Marshal.FreeHGlobal(fileInfoPtr);
         }
+    }
+
+    /// <summary>
+    /// WinVerifyTrust over the union member at infoPtr: a WINTRUST_FILE_INFO for unionChoice 1
+    /// (WTD_CHOICE_FILE) or a WINTRUST_CATALOG_INFO for 2 (WTD_CHOICE_CATALOG).
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public static int InvokeWinVerifyTrust(uint unionChoice, nint infoPtr)
+    {
+        var data = new WINTRUST_DATA
+        {
+            cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
+            pPolicyCallbackData = IntPtr.Zero,
+            pSIPClientData = IntPtr.Zero,
+            dwUIChoice = 2u,           // WTD_UI_NONE — no dialogs
+            fdwRevocationChecks = 0u,  // WTD_REVOKE_NONE — OCSP timeout mustn't break headless checks
+            dwUnionChoice = unionChoice,
+            pFile = infoPtr,
+            dwStateAction = 0u,        // one-shot, no state
+            hWVTStateData = IntPtr.Zero,
+            pwszURLReference = null,
+            dwProvFlags = 0u,
+            dwUIContext = 0u,
+        };
+
+        var actionId = WINTRUST_ACTION_GENERIC_VERIFY_V2;
+        // Returns 0 on success or an HRESULT; VerifyWindows accepts 0 and CERT_E_UNTRUSTEDROOT
+        // only.
+        return WinVerifyTrust(IntPtr.Zero, ref actionId, ref data);
     }
 
     /// <summary>
