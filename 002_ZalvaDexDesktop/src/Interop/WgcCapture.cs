@@ -80,7 +80,7 @@ public sealed class WgcCapture : IDisposable
         nint dxgiDevice = 0, inspectable = 0, interop = 0, statics = 0;
         try
         {
-            var hwnd = FindGameWindow();
+            var hwnd = DxgiCapture.FindGameWindow();
             if (hwnd == 0) return false;
 
             Marshal.ThrowExceptionForHR(D3D11CreateDevice(
@@ -211,7 +211,7 @@ public sealed class WgcCapture : IDisposable
     /// <summary>True while the game window is still on the monitor this session captures.</summary>
     public bool MonitorStillMatchesGameWindow()
     {
-        var hwnd = FindGameWindow();
+        var hwnd = DxgiCapture.FindGameWindow();
         return hwnd != 0 && MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST) == _monitor;
     }
 
@@ -220,13 +220,6 @@ public sealed class WgcCapture : IDisposable
         if (_disposed) return;
         _disposed = true;
         ReleaseAll();
-    }
-
-    /// <summary>The game window by class name, skipped while minimized (no frames then).</summary>
-    private static nint FindGameWindow()
-    {
-        var hwnd = FindWindowW("Valve001", 0);
-        return hwnd != 0 && !IsIconic(hwnd) ? hwnd : 0;
     }
 
     /// <summary>Drain the pool (TryGetNextFrame = slot 7), closing all but the newest frame.</summary>
@@ -374,12 +367,6 @@ public sealed class WgcCapture : IDisposable
 
     [DllImport("combase.dll")]
     private static extern int RoGetActivationFactory(nint activatableClassId, ref Guid iid, out nint factory);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint FindWindowW(string lpClassName, nint lpWindowName);
-
-    [DllImport("user32.dll")]
-    private static extern bool IsIconic(nint hWnd);
 
     [DllImport("user32.dll")]
     private static extern nint MonitorFromWindow(nint hwnd, uint dwFlags);
