@@ -96,7 +96,7 @@ namespace ZalvaDex.Core.Services
         /// Curated device names; these win over generic descriptor names and decide
         /// the device category.
         /// </summary>
-        private static readonly Dictionary<string, string> CuratedKeyboardNames =
+        internal static readonly Dictionary<string, string> CuratedKeyboardNames =
             new(StringComparer.OrdinalIgnoreCase)
             {
                 ["19F5:FC69"] = "LuminKey Titan 75 HE",

@@ -31,14 +31,14 @@ public static class RawInputStreamAnalyzer
 
     // Raw wheel structure: a turbo run is 6+ notches, every gap at most 40 ms, and
     // machine-paced (inter-pulse CV below 3%).
-    private const double TurboMaxGapMs = 40.0;
+    internal const double TurboMaxGapMs = 40.0;
     /// <summary>
     /// Coefficient of variation is the population standard deviation of the gaps divided by their
     /// mean. Gaps of 10, 10.2 and 9.8 ms give roughly 0.016 and pass; gaps of 10, 11 and 9 ms give
     /// roughly 0.08 and fail.
     /// </summary>
     private const double TurboMaxCv = 0.03;
-    private const int TurboMinNotches = 6;
+    internal const int TurboMinNotches = 6;
 
     /// <summary>
     /// Wheel keys are compared ordinal-ignore-case, so MWHEELUP matches as well.
