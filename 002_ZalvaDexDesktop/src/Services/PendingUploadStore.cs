@@ -349,7 +349,7 @@ public static class PendingUploadStore
                     BundleFailureLog.Append(
                         BundleFailureStage.Package,
                         AuthenticationService.ClientVersion,
-                        targetPath: zipPath,
+                        zipPath: zipPath,
                         ex: dirEx,
                         stagingDir: TryResolveStagingDir());
                 }
