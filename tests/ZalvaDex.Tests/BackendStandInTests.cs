@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
 using ZalvaDex.Core.Models;
 using ZalvaDex.Core.Services;
@@ -106,5 +107,19 @@ public sealed class BackendStandInTests : IAsyncLifetime
         Assert.True(login.UpdateRequired);
         Assert.Equal("99.1.0", login.LatestVersion);
         Assert.EndsWith("/api/update/download?v=99.1.0", login.DownloadUrl);
+    }
+
+    [Fact]
+    public async Task Upload_AcceptsABundleSealedWithTheSessionKey_AndRefusesOneSealedWithAnother()
+    {
+        var login = await _auth.FirstLoginAsync(SteamId);
+        var session = new SessionData { SteamId = SteamId, SessionStart = DateTime.UtcNow };
+        string Package(byte[] key) => TamperEvidentPackager.PackageEncrypted(session, key, _dir, _dir, [], null, null, 80, null);
+
+        var refused = await _auth.UploadZipAsync(login.SessionToken!, Package(RandomNumberGenerator.GetBytes(32)));
+        Assert.False(refused.Success);
+        Assert.True(refused.Retryable);
+        Assert.False(refused.DiscardBundle);
+        Assert.True((await _auth.UploadZipAsync(login.SessionToken!, Package(login.SessionKey))).Success);
     }
 }
