@@ -29,10 +29,11 @@ public static class TamperEvidentPackager
 
     /// <summary>
     /// The staged bundle's path, fixed by the player and the session start so crash recovery can
-    /// tell whether a normal stop already wrote it.
+    /// tell whether a normal stop already wrote it. The Steam ID's colons become underscores, as
+    /// Windows allows no colon in a file name.
     /// </summary>
     public static string GetStagedZipPath(SessionData session, string stagingDir) =>
-        Path.Combine(stagingDir, $"ELLEREL_AC_{session.SteamId}_{session.SessionStart:yyyyMMdd_HHmmss}.zip");
+        Path.Combine(stagingDir, $"ELLEREL_AC_{session.SteamId.Replace(':', '_')}_{session.SessionStart:yyyyMMdd_HHmmss}.zip");
 
     /// <summary>
     /// Writes the encrypted bundle of the session to <see cref="GetStagedZipPath"/> in
