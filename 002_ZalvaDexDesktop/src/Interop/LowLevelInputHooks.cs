@@ -10,7 +10,8 @@ namespace ZalvaDex.Desktop.Interop;
 /// Installs the WH_KEYBOARD_LL and WH_MOUSE_LL hooks and registers raw mouse input on a
 /// message-only window, all on one dedicated message-pump thread, and feeds every key, button,
 /// wheel and raw motion packet to an <see cref="InputDerivation"/> in arrival order. Events are
-/// stamped with the Stopwatch clock, in milliseconds, when the thread receives them.
+/// stamped with the Stopwatch clock, in milliseconds, when the thread receives them. A focus gate
+/// passes them on only while the game window is the foreground window.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class LowLevelInputHooks : IDisposable
@@ -43,11 +44,18 @@ public sealed class LowLevelInputHooks : IDisposable
     /// </summary>
     private HookProc? _keyboardProc;
     private HookProc? _mouseProc;
+    // The foreground window at the last gate check and whether it was the game window; the game
+    // window is looked up again only when the foreground changes.
+    private nint _lastForeground;
+    private bool _foregroundIsGame;
 
     public InputMonitorDiagnostics Diagnostics { get; } = new();
 
     /// <summary>Why raw mouse motion could not be registered; null when it was.</summary>
     public string? MotionStartError { get; private set; }
+
+    /// <summary>Raw motion packets the focus gate dropped.</summary>
+    public long MotionPacketsUnfocused { get; private set; }
 
     public LowLevelInputHooks(InputDerivation derivation) => _derivation = derivation;
 
@@ -116,6 +124,21 @@ public sealed class LowLevelInputHooks : IDisposable
 
     private static double NowMs(long ticks) => ticks * 1000.0 / Stopwatch.Frequency;
 
+    /// <summary>
+    /// The focus gate: whether the foreground window is the game window, by the same rule as
+    /// <see cref="ForegroundEventHook"/>. No foreground window (during a switch) is not the game.
+    /// </summary>
+    private bool GameHasFocus()
+    {
+        var foreground = GetForegroundWindow();
+        if (foreground != _lastForeground)
+        {
+            _lastForeground = foreground;
+            _foregroundIsGame = foreground != 0 && foreground == DxgiCapture.FindGameWindow();
+        }
+        return _foregroundIsGame;
+    }
+
     private nint KeyboardProc(int nCode, nint wParam, nint lParam)
     {
         if (nCode >= 0)
@@ -123,7 +146,10 @@ public sealed class LowLevelInputHooks : IDisposable
             var ticks = Stopwatch.GetTimestamp();
             var info = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
             Diagnostics.RawCallbacksPreGate++;
-            _derivation.OnKey((int)info.vkCode, (info.flags & LLKHF_UP) == 0, ticks, NowMs(ticks), (info.flags & LLKHF_INJECTED) != 0);
+            if (!GameHasFocus())
+                Diagnostics.GateDropped++;
+            else
+                _derivation.OnKey((int)info.vkCode, (info.flags & LLKHF_UP) == 0, ticks, NowMs(ticks), (info.flags & LLKHF_INJECTED) != 0);
         }
         return CallNextHookEx(0, nCode, wParam, lParam);
     }
@@ -148,16 +174,19 @@ public sealed class LowLevelInputHooks : IDisposable
             var ms = NowMs(Stopwatch.GetTimestamp());
             var info = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
             Diagnostics.RawCallbacksPreGate++;
-            _derivation.OnMouse(new MouseEvent
-            {
-                TimestampMs = ms,
-                Type = t,
-                X = info.ptX,
-                Y = info.ptY,
-                // The wheel delta is the signed high word, e.g. 120 for one notch away from the user.
-                WheelDelta = t == MouseEventType.Wheel ? (short)(info.mouseData >> 16) : 0,
-                Injected = (info.flags & LLMHF_INJECTED) != 0,
-            });
+            if (!GameHasFocus())
+                Diagnostics.GateDropped++;
+            else
+                _derivation.OnMouse(new MouseEvent
+                {
+                    TimestampMs = ms,
+                    Type = t,
+                    X = info.ptX,
+                    Y = info.ptY,
+                    // The wheel delta is the signed high word, e.g. 120 for one notch away from the user.
+                    WheelDelta = t == MouseEventType.Wheel ? (short)(info.mouseData >> 16) : 0,
+                    Injected = (info.flags & LLMHF_INJECTED) != 0,
+                });
         }
         return CallNextHookEx(0, nCode, wParam, lParam);
     }
@@ -174,6 +203,12 @@ public sealed class LowLevelInputHooks : IDisposable
             || (raw.mouse.usFlags & MOUSE_MOVE_ABSOLUTE) != 0
             || (raw.mouse.lLastX == 0 && raw.mouse.lLastY == 0))
             return;
+        // Gated before numbering, so devices are numbered by their first recorded motion.
+        if (!GameHasFocus())
+        {
+            MotionPacketsUnfocused++;
+            return;
+        }
         if (!_devices.TryGetValue(raw.header.hDevice, out var index))
             _devices[raw.header.hDevice] = index = _devices.Count;
         _derivation.OnMotion(index, raw.mouse.lLastX, raw.mouse.lLastY, NowMs(Stopwatch.GetTimestamp()));
@@ -293,6 +328,9 @@ public sealed class LowLevelInputHooks : IDisposable
 
     [DllImport("user32.dll")]
     private static extern uint GetRawInputData(nint hRawInput, uint uiCommand, out RAWINPUT pData, ref uint pcbSize, uint cbSizeHeader);
+
+    [DllImport("user32.dll")]
+    private static extern nint GetForegroundWindow();
 
     [DllImport("user32.dll")]
     private static extern int GetMessage(out MSG lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax);

@@ -9,8 +9,8 @@ namespace ZalvaDex.Desktop.Services;
 
 /// <summary>
 /// Windows input capture for a session: <see cref="LowLevelInputHooks"/> captures keyboard, mouse
-/// and raw motion, and <see cref="InputDerivation"/> turns them into the queued records. There is no
-/// focus gate: input is recorded whichever window has focus, so MotionPacketsUnfocused stays 0.
+/// and raw motion, and <see cref="InputDerivation"/> turns them into the queued records. Input is
+/// recorded only while the game window has focus; the hooks count what their focus gate drops.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class InputMonitorService : IInputMonitor
@@ -48,7 +48,7 @@ public sealed class InputMonitorService : IInputMonitor
     public ConcurrentQueue<MouseMotionBucket> MouseMotion => _derivation.MouseMotion;
 
     public long MotionPacketsAccumulated => _derivation.MotionPacketsAccumulated;
-    public long MotionPacketsUnfocused => 0;
+    public long MotionPacketsUnfocused => _hooks?.MotionPacketsUnfocused ?? 0;
     /// <summary>Null before Start; the hooks keep them after Stop for the session to read.</summary>
     public string? MotionStartError => _hooks?.MotionStartError;
     public InputMonitorDiagnostics? Diagnostics => _hooks?.Diagnostics;
