@@ -117,10 +117,10 @@ public class InputMonitorTests
     {
         var d = new InputDerivation(new DetectionSettings(), OpposingKeys.Pairs);
         // 96 packets at 1 kHz from device 0 with fire held from 40 to 56 ms, and one from device 1.
-        for (var t = 0; t < 96; t++)
+        for (var t = 0; t < 100; t++)
         {
             if (t == 40) d.OnMouse(new MouseEvent { TimestampMs = t, Type = MouseEventType.LeftDown });
-            if (t == 56) d.OnMouse(new MouseEvent { TimestampMs = t, Type = MouseEventType.LeftUp });
+            if (t == 50) d.OnMouse(new MouseEvent { TimestampMs = t, Type = MouseEventType.LeftUp });
             if (t == 10) d.OnMotion(1, 5, 0, t);
             d.OnMotion(0, 1, t % 2 == 0 ? 2 : -1, t);
         }
@@ -130,13 +130,13 @@ public class InputMonitorTests
         var second = Assert.Single(buckets, b => b.DeviceIndex == 1);
         Assert.Equal((5, 1), (second.SumDx, second.SampleCount));
         var first = buckets.Where(b => b.DeviceIndex == 0).ToList();
-        Assert.All(first, b => Assert.Equal((16, 16, 8, 2), (b.SampleCount, b.SumDx, b.SumDy, b.MaxAbsDy)));
+        Assert.All(first, b => Assert.Equal((10, 10, 5, 2), (b.SampleCount, b.SumDx, b.SumDy, b.MaxAbsDy)));
         var context = MouseMotionContextAnalyzer.Analyze(first, MouseMotionStatus.Ok, d.MouseEvents.ToList());
-        Assert.Equal((6, 96L, 1000.0, 1), (context.BucketCount, context.MotionPackets, context.MotionPacketRateHz, context.HeldBuckets));
+        Assert.Equal((10, 100L, 1000.0, 1), (context.BucketCount, context.MotionPackets, context.MotionPacketRateHz, context.HeldBuckets));
 
         var held = Assert.Single(d.MouseTelemetry, s => s.Mouse1Held);
-        Assert.Equal((40.0, 16, 8), (held.TimestampMs, held.SampleCount, held.AccumulatedDeltaY));
-        Assert.Equal(97, d.MotionPacketsAccumulated);
+        Assert.Equal((40.0, 10, 5), (held.TimestampMs, held.SampleCount, held.AccumulatedDeltaY));
+        Assert.Equal(101, d.MotionPacketsAccumulated);
         Assert.Empty(d.MouseAnomalies);
     }
 }

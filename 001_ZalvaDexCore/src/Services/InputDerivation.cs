@@ -12,7 +12,7 @@ namespace ZalvaDex.Core.Services;
 public sealed class InputDerivation
 {
     /// <summary>Span of one motion bucket and at most one telemetry sample, in milliseconds.</summary>
-    public const double BucketMs = 16;
+    public const double BucketMs = 10;
 
     private readonly double _snapThresholdUs;
     private readonly double _inhumanReactionMs;

@@ -48,6 +48,8 @@ public sealed class LowLevelInputHooks : IDisposable
     // window is looked up again only when the foreground changes.
     private nint _lastForeground;
     private bool _foregroundIsGame;
+    // The program that held the foreground at the last gate check, for the drop breakdown.
+    private string _foregroundProgram = "";
 
     public InputMonitorDiagnostics Diagnostics { get; } = new();
 
@@ -135,8 +137,19 @@ public sealed class LowLevelInputHooks : IDisposable
         {
             _lastForeground = foreground;
             _foregroundIsGame = foreground != 0 && foreground == DxgiCapture.FindGameWindow();
+            GetWindowThreadProcessId(foreground, out var pid);
+            _foregroundProgram = !_foregroundIsGame && ProcessNameResolver.TryResolvePath(pid, out var path) == ProcessNameResolver.Status.Ok
+                ? Path.GetFileName(path) : "unknown";
         }
         return _foregroundIsGame;
+    }
+
+    /// <summary>Counts a callback the gate rejected, under the program that had the foreground.</summary>
+    private void CountGateDrop()
+    {
+        Diagnostics.GateDropped++;
+        var paths = Diagnostics.GateDropForegroundPaths ??= new();
+        paths[_foregroundProgram] = paths.GetValueOrDefault(_foregroundProgram) + 1;
     }
 
     private nint KeyboardProc(int nCode, nint wParam, nint lParam)
@@ -147,7 +160,7 @@ public sealed class LowLevelInputHooks : IDisposable
             var info = Marshal.PtrToStructure<KBDLLHOOKSTRUCT>(lParam);
             Diagnostics.RawCallbacksPreGate++;
             if (!GameHasFocus())
-                Diagnostics.GateDropped++;
+                CountGateDrop();
             else
                 _derivation.OnKey((int)info.vkCode, (info.flags & LLKHF_UP) == 0, ticks, NowMs(ticks), (info.flags & LLKHF_INJECTED) != 0);
         }
@@ -175,7 +188,7 @@ public sealed class LowLevelInputHooks : IDisposable
             var info = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
             Diagnostics.RawCallbacksPreGate++;
             if (!GameHasFocus())
-                Diagnostics.GateDropped++;
+                CountGateDrop();
             else
                 _derivation.OnMouse(new MouseEvent
                 {
@@ -203,14 +216,14 @@ public sealed class LowLevelInputHooks : IDisposable
             || (raw.mouse.usFlags & MOUSE_MOVE_ABSOLUTE) != 0
             || (raw.mouse.lLastX == 0 && raw.mouse.lLastY == 0))
             return;
-        // Gated before numbering, so devices are numbered by their first recorded motion.
+        // Gated before numbering, so devices are numbered 1, 2, ... by their first recorded motion.
         if (!GameHasFocus())
         {
             MotionPacketsUnfocused++;
             return;
         }
         if (!_devices.TryGetValue(raw.header.hDevice, out var index))
-            _devices[raw.header.hDevice] = index = _devices.Count;
+            _devices[raw.header.hDevice] = index = _devices.Count + 1;
         _derivation.OnMotion(index, raw.mouse.lLastX, raw.mouse.lLastY, NowMs(Stopwatch.GetTimestamp()));
     }
 
@@ -312,6 +325,9 @@ public sealed class LowLevelInputHooks : IDisposable
 
     [DllImport("user32.dll")]
     private static extern bool UnhookWindowsHookEx(nint hhk);
+
+    [DllImport("user32.dll")]
+    private static extern uint GetWindowThreadProcessId(nint hWnd, out uint lpdwProcessId);
 
     [DllImport("user32.dll")]
     private static extern nint CallNextHookEx(nint hhk, int nCode, nint wParam, nint lParam);
