@@ -37,7 +37,15 @@ public class GameFileIntegrityResult
 /// <summary>
 /// A manifest file that is not present in the install.
 /// </summary>
-public class MissingFile
+public class MissingFile : ManifestFileFinding
+{
+    public List<string>? ReferencedBy { get; set; }
+}
+
+/// <summary>
+/// What every finding about one manifest file carries from its manifest entry.
+/// </summary>
+public abstract class ManifestFileFinding
 {
     public string RelativePath { get; set; } = "";
     public string ExpectedHash { get; set; } = "";
@@ -45,59 +53,37 @@ public class MissingFile
     public string Severity { get; set; } = "";
     public string? Origin { get; set; }
     public int ReferencedByCount { get; set; }
-    public List<string>? ReferencedBy { get; set; }
     public bool? Stock { get; set; }
 }
 
 /// <summary>
 /// A manifest file whose on-disk hash does not match, or that could not be read.
 /// </summary>
-public class IntegrityViolation
+public class IntegrityViolation : ManifestFileFinding
 {
-    public string RelativePath { get; set; } = "";
-    public string ExpectedHash { get; set; } = "";
     public string ActualHash { get; set; } = "";
-    public string Category { get; set; } = "";
-    public string Severity { get; set; } = "";
     public string Reason { get; set; } = "";
     public string? BundleReviewPath { get; set; }
     public string? CaptureSkipReason { get; set; }
-    public string? Origin { get; set; }
-    public int ReferencedByCount { get; set; }
-    public bool? Stock { get; set; }
 }
 
 /// <summary>
 /// A review-severity manifest file whose on-disk hash differs.
 /// </summary>
-public class FileForReview
+public class FileForReview : ManifestFileFinding
 {
-    public string RelativePath { get; set; } = "";
-    public string ExpectedHash { get; set; } = "";
     public string ActualHash { get; set; } = "";
-    public string Category { get; set; } = "";
-    public string Severity { get; set; } = "";
     public string? BundleReviewPath { get; set; }
     public string? CaptureSkipReason { get; set; }
-    public string? Origin { get; set; }
-    public int ReferencedByCount { get; set; }
-    public bool? Stock { get; set; }
 }
 
 /// <summary>
 /// A manifest file found in a sibling search tree that shadows the primary install.
 /// </summary>
-public class ShadowedFile
+public class ShadowedFile : ManifestFileFinding
 {
-    public string RelativePath { get; set; } = "";
     public int SearchPathOrdinal { get; set; }
-    public string ExpectedHash { get; set; } = "";
     public string ActualHash { get; set; } = "";
-    public string Category { get; set; } = "";
-    public string Severity { get; set; } = "";
-    public string? Origin { get; set; }
-    public int ReferencedByCount { get; set; }
-    public bool? Stock { get; set; }
     public bool PresentInPrimary { get; set; }
     public string? ReadError { get; set; }
     public bool Matches { get; set; }
