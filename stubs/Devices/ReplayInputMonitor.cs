@@ -2,26 +2,21 @@
 // It replays recorded input from the file that ZALVADEX_INPUT_REPLAY names: JSON lines in the
 // bundle's own forms, an InputEvent (input_log.jsonl) or a MouseEvent (mouse_events.jsonl) a line.
 // Without the variable it yields none. The records are derived by the real InputDerivation.
-using System.Collections.Concurrent;
 using System.Text.Json;
 using ZalvaDex.Core.Config;
 using ZalvaDex.Core.Models;
-using ZalvaDex.Core.Services;
 
 namespace ZalvaDex.Desktop.Services;
 
-public sealed class ReplayInputMonitor : IInputMonitor
+public sealed class ReplayInputMonitor : DerivationInputMonitor
 {
     public const string ReplayVariable = "ZALVADEX_INPUT_REPLAY";
 
-    private readonly InputDerivation _derivation;
-
-    public ReplayInputMonitor(DetectionSettings detection)
+    public ReplayInputMonitor(DetectionSettings detection) : base(detection)
     {
-        _derivation = new InputDerivation(detection, OpposingKeys.Pairs);
     }
 
-    public void Start()
+    public override void Start()
     {
         var path = Environment.GetEnvironmentVariable(ReplayVariable);
         if (string.IsNullOrEmpty(path)) return;
@@ -31,32 +26,16 @@ public sealed class ReplayInputMonitor : IInputMonitor
             if (line.Contains("\"VirtualKey\""))
             {
                 var k = JsonSerializer.Deserialize<InputEvent>(line);
-                _derivation.OnKey(k.VirtualKey, k.IsKeyDown, k.TimestampTicks, k.TimestampMs, k.Injected);
+                Derivation.OnKey(k.VirtualKey, k.IsKeyDown, k.TimestampTicks, k.TimestampMs, k.Injected);
             }
             else
             {
-                _derivation.OnMouse(JsonSerializer.Deserialize<MouseEvent>(line));
+                Derivation.OnMouse(JsonSerializer.Deserialize<MouseEvent>(line));
             }
         }
     }
 
-    public void Stop() => _derivation.Flush();
+    public override void Stop() => Derivation.Flush();
 
-    public ConcurrentQueue<InputEvent> InputEvents => _derivation.InputEvents;
-    public ConcurrentQueue<SOCDViolation> Violations => _derivation.Violations;
-    public ConcurrentQueue<InputAnomaly> Anomalies => _derivation.Anomalies;
-    public ConcurrentQueue<MouseEvent> MouseEvents => _derivation.MouseEvents;
-    public ConcurrentQueue<MouseAnomaly> MouseAnomalies => _derivation.MouseAnomalies;
-    public ConcurrentQueue<MouseTelemetrySample> MouseTelemetry => _derivation.MouseTelemetry;
-    public ConcurrentQueue<MouseMotionBucket> MouseMotion => _derivation.MouseMotion;
-
-    public long MotionPacketsAccumulated => _derivation.MotionPacketsAccumulated;
-    public long MotionPacketsUnfocused => 0;
-    public string? MotionStartError => null;
-    public InputMonitorDiagnostics? Diagnostics => null;
-
-    public int TotalViolations => _derivation.TotalViolations;
-    public int TotalAnomalies => _derivation.TotalAnomalies;
-
-    public void Dispose() { }
+    public override void Dispose() { }
 }

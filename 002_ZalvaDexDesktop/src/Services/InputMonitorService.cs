@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Runtime.Versioning;
 using ZalvaDex.Core.Config;
 using ZalvaDex.Core.Models;
@@ -13,19 +12,17 @@ namespace ZalvaDex.Desktop.Services;
 /// recorded only while the game window has focus; the hooks count what their focus gate drops.
 /// </summary>
 [SupportedOSPlatform("windows")]
-public sealed class InputMonitorService : IInputMonitor
+public sealed class InputMonitorService : DerivationInputMonitor
 {
-    private readonly InputDerivation _derivation;
     private LowLevelInputHooks? _hooks;
 
-    public InputMonitorService(DetectionSettings detection)
+    public InputMonitorService(DetectionSettings detection) : base(detection)
     {
-        _derivation = new InputDerivation(detection, OpposingKeys.Pairs);
     }
 
-    public void Start()
+    public override void Start()
     {
-        _hooks = new LowLevelInputHooks(_derivation);
+        _hooks = new LowLevelInputHooks(Derivation);
         _hooks.Start();
     }
 
@@ -33,30 +30,17 @@ public sealed class InputMonitorService : IInputMonitor
     /// The open telemetry sample and motion buckets are queued only after the hook thread has
     /// ended, so the derivation is never called from two threads.
     /// </summary>
-    public void Stop()
+    public override void Stop()
     {
         _hooks?.Dispose();
-        _derivation.Flush();
+        Derivation.Flush();
     }
 
-    public ConcurrentQueue<InputEvent> InputEvents => _derivation.InputEvents;
-    public ConcurrentQueue<SOCDViolation> Violations => _derivation.Violations;
-    public ConcurrentQueue<InputAnomaly> Anomalies => _derivation.Anomalies;
-    public ConcurrentQueue<MouseEvent> MouseEvents => _derivation.MouseEvents;
-    public ConcurrentQueue<MouseAnomaly> MouseAnomalies => _derivation.MouseAnomalies;
-    public ConcurrentQueue<MouseTelemetrySample> MouseTelemetry => _derivation.MouseTelemetry;
-    public ConcurrentQueue<MouseMotionBucket> MouseMotion => _derivation.MouseMotion;
-
-    public long MotionPacketsAccumulated => _derivation.MotionPacketsAccumulated;
-    public long MotionPacketsUnfocused => _hooks?.MotionPacketsUnfocused ?? 0;
+    public override long MotionPacketsUnfocused => _hooks?.MotionPacketsUnfocused ?? 0;
     /// <summary>Null before Start; the hooks keep them after Stop for the session to read.</summary>
-    public string? MotionStartError => _hooks?.MotionStartError;
-    public InputMonitorDiagnostics? Diagnostics => _hooks?.Diagnostics;
-
-    public int TotalViolations => _derivation.TotalViolations;
-    public int TotalAnomalies => _derivation.TotalAnomalies;
-    public int TotalMouseAnomalies => _derivation.TotalMouseAnomalies;
+    public override string? MotionStartError => _hooks?.MotionStartError;
+    public override InputMonitorDiagnostics? Diagnostics => _hooks?.Diagnostics;
 
     /// <summary>Same as Stop; a second call finds the hooks ended and nothing left to flush.</summary>
-    public void Dispose() => Stop();
+    public override void Dispose() => Stop();
 }
