@@ -102,32 +102,19 @@ public class ShadowedModule
 /// <summary>
 /// Descriptor for a DLL found in the install roots that is not on the known list.
 /// </summary>
-public class UnexpectedDllDetail
+public class UnexpectedDllDetail : BinaryFileDetail
 {
-    public string Name { get; set; } = "";
-    public FileLinkState LinkState { get; set; }
-    public long SizeBytes { get; set; }
-    public DateTime? ModifiedUtc { get; set; }
-    public string? CompanyName { get; set; }
-    public string? ProductName { get; set; }
-    public string? FileVersion { get; set; }
-    public string? OriginalFilename { get; set; }
-    public string? Sha256 { get; set; }
     public string? HashSkipReason { get; set; }
-    public SignatureState Signature { get; set; }
-    public string? SignerName { get; set; }
     public string? BundleReviewPath { get; set; }
     public string? CaptureSkipReason { get; set; }
 }
 
 /// <summary>
-/// Descriptor for an engine-loaded module: presence, link state, version info, hash and signature.
+/// What is recorded of a binary in the install: link state, size, date, version info, hash and signature.
 /// </summary>
-public class EngineModuleDetail
+public abstract class BinaryFileDetail
 {
     public string Name { get; set; } = "";
-    public EngineModulePresence Presence { get; set; }
-    public string? CheckError { get; set; }
     public FileLinkState LinkState { get; set; }
     public long SizeBytes { get; set; }
     public DateTime? ModifiedUtc { get; set; }
@@ -138,6 +125,15 @@ public class EngineModuleDetail
     public string? Sha256 { get; set; }
     public SignatureState Signature { get; set; }
     public string? SignerName { get; set; }
+}
+
+/// <summary>
+/// Descriptor for an engine-loaded module: presence, link state, version info, hash and signature.
+/// </summary>
+public class EngineModuleDetail : BinaryFileDetail
+{
+    public EngineModulePresence Presence { get; set; }
+    public string? CheckError { get; set; }
 }
 
 /// <summary>
