@@ -10,19 +10,26 @@ using ZalvaDex.Desktop.Views;
 
 namespace ZalvaDex.Tests;
 
+/// <summary>The one Avalonia app a process may start, shared by every headless test.</summary>
+internal static class HeadlessApp
+{
+    public static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>Runs the body on the UI thread, which keeps dispatching while the body awaits.</summary>
+    public static Task Run(Func<Task> body) => Session.Dispatch<bool>(async () => { await body(); return true; }, CancellationToken.None);
+
+    public static Task Run(Action body) => Session.Dispatch(body, CancellationToken.None);
+}
+
 public class MainWindowTests
 {
-    private sealed class HeadlessApp
-    {
-        public static AppBuilder BuildAvaloniaApp() =>
-            AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-    }
-
     [Fact]
     public async Task MainWindow_OpensWithItsViewModel_AndEveryButtonReachesItsCommand()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
-        await session.Dispatch(() =>
+        await HeadlessApp.Run(() =>
         {
             var settings = new AppSettings { ApiBaseUrl = "http://127.0.0.1:1" };
             var window = new MainWindow { DataContext = new MainWindowViewModel(settings, backgroundWork: false) };
@@ -34,6 +41,6 @@ public class MainWindowTests
             Assert.Equal(2, buttons.Count(b => b.Command is null));
             Assert.True(window.GetLogicalDescendants().OfType<TextBox>().Count() >= 2);
             window.Close();
-        }, CancellationToken.None);
+        });
     }
 }

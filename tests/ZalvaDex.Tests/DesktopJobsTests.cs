@@ -1,0 +1,266 @@
+using System.ComponentModel;
+using System.Reflection;
+using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.AspNetCore.Builder;
+using ZalvaDex.Core.Config;
+using ZalvaDex.Core.Models;
+using ZalvaDex.Core.Services;
+using ZalvaDex.Desktop.Services;
+using ZalvaDex.Desktop.ViewModels;
+using ZalvaDex.Desktop.Views;
+using ZalvaDex.Stubs.Backend;
+
+// Test classes share process-wide state: the update-event log beside the test host and the
+// environment variables below, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZalvaDex.Tests;
+
+/// <summary>
+/// The desktop app's jobs through its view model, windows and services, against the backend stand-in
+/// (latest version 99.0.0). User-level files go to a temp dir: the preferences through
+/// ELLEREL_AC_PREFS_PATH, the saved credential through XDG_DATA_HOME (LocalApplicationData on Linux).
+/// </summary>
+public sealed class DesktopJobsTests : IAsyncLifetime
+{
+    // The canonical spelling the view model logs in with.
+    private const string SteamId = "STEAM_0:1:19867136";
+    private const string OtherId = "STEAM_0:0:19867137";
+    private readonly string _dir = Directory.CreateTempSubdirectory("zalvadex-jobs-").FullName;
+    private readonly Dictionary<string, string?> _savedEnv = [];
+    private WebApplication _app = null!;
+    private AuthenticationService _auth = null!;
+
+    public async Task InitializeAsync()
+    {
+        foreach (var (name, value) in new[] { ("ELLEREL_AC_PREFS_PATH", Path.Combine(_dir, "prefs.json")), ("XDG_DATA_HOME", _dir) })
+        {
+            _savedEnv[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+        UpdateEventLog.DrainAndTruncate();
+        // Two accounts of one owner, for the profile's publishing account.
+        File.WriteAllText(Path.Combine(_dir, "enrolled.txt"), $"{SteamId} Alice\n{OtherId} Alice\n");
+        _app = await StartAsync("--latest-version", "99.0.0");
+        _auth = new AuthenticationService(_app.Urls.First());
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _app.DisposeAsync();
+        foreach (var (name, value) in _savedEnv) Environment.SetEnvironmentVariable(name, value);
+        UpdateEventLog.DrainAndTruncate();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    private async Task<WebApplication> StartAsync(params string[] args)
+    {
+        var app = BackendStandIn.Build(["--urls", "http://127.0.0.1:0", "--data", _dir, .. args]);
+        await app.StartAsync();
+        return app;
+    }
+
+    private MainWindowViewModel Vm(bool backgroundWork = false, WebApplication? app = null) =>
+        new(new AppSettings { ApiBaseUrl = (app ?? _app).Urls.First() }, backgroundWork);
+
+    private static MainWindow Open(MainWindowViewModel vm)
+    {
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        return window;
+    }
+
+    private static Task Changed(INotifyPropertyChanged source, string property)
+    {
+        var changed = new TaskCompletionSource();
+        source.PropertyChanged += (_, e) => { if (e.PropertyName == property) changed.TrySetResult(); };
+        return changed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+    }
+
+    // The update check the view model runs at start, hourly and after login.
+    private static Task CheckForUpdate(MainWindowViewModel vm) => (Task)typeof(MainWindowViewModel)
+        .GetMethod("CheckOptionalUpdateAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(vm, null)!;
+
+    [Fact]
+    public void OrphanTempSweep_RemovesDayOldSessionDirs_ButKeepsRecoverableOnesForTheRetryWindow()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(_dir, "temp")).FullName;
+        var orphan = Directory.CreateDirectory(Path.Combine(root, "20250101_120000")).FullName;
+        var recoverable = Directory.CreateDirectory(Path.Combine(root, "20250101_130000")).FullName;
+        File.WriteAllText(Path.Combine(recoverable, "checkpoint.json"), "{}");
+        File.WriteAllText(Path.Combine(recoverable, "session.key"), "key");
+
+        Assert.Equal(1, SessionManager.SweepOrphanTempDirs(root, DateTime.UtcNow.AddDays(2)));
+        Assert.False(Directory.Exists(orphan));
+        Assert.Equal(0, SessionManager.SweepOrphanTempDirs(root, DateTime.UtcNow.AddDays(20)));
+        Assert.Equal(1, SessionManager.SweepOrphanTempDirs(root, DateTime.UtcNow.AddDays(22)));
+    }
+
+    [Fact]
+    public Task Privacy_OpensTheDisclosureWindow() => HeadlessApp.Run(() =>
+    {
+        var window = Open(Vm());
+        var privacy = window.GetLogicalDescendants().OfType<Button>().Single(b => b.Content is string s && s.Contains("What we collect"));
+
+        privacy.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var disclosure = Assert.IsType<DisclosureWindow>(Assert.Single(window.OwnedWindows));
+        Assert.True(disclosure.IsVisible);
+        disclosure.Close();
+        window.Close();
+    });
+
+    [Fact]
+    public Task RememberMe_SavesTheCredentialAtLogin_TheNextStartFillsItIn_AndUnticking_ForgetsIt() => HeadlessApp.Run(async () =>
+    {
+        var password = (await _auth.FirstLoginAsync(SteamId)).GeneratedPassword!;
+        var vm = Vm();
+        (vm.SteamId, vm.Password, vm.RememberMe) = (SteamId, password, true);
+
+        await ((IAsyncRelayCommand)vm.LoginCommand).ExecuteAsync(null);
+
+        Assert.True(vm.IsAuthenticated);
+        Assert.True(File.Exists(Path.Combine(_dir, "ZalvaDex", "credentials.dat")));
+        using var next = Vm(backgroundWork: true);
+        Assert.Equal((SteamId, password, true), (next.SteamId, next.Password, next.RememberMe));
+        next.RememberMe = false;
+        Assert.Null(CredentialStore.Load());
+    });
+
+    [Fact]
+    public async Task LoggedBundleFailures_AreReportedAfterLogin_OnceEach_WithoutPaths()
+    {
+        var log = Path.Combine(_dir, "ZalvaDex.exe.bundle-failures.jsonl");
+        BundleFailureLog.AppendTo(log, BundleFailureStage.Packaging, "1.0.0", Path.Combine(_dir, "s.zip"),
+            new FileNotFoundException("gone", Path.Combine(_dir, "frame.PNG")));
+        BundleFailureLog.AppendTo(log, BundleFailureStage.StagedBundleExpired, "1.0.0", null);
+        var token = (await _auth.FirstLoginAsync(SteamId)).SessionToken!;
+        // As the view model flushes after login, without the gap between sends.
+        Task<int> Flush() => BundleFailureReporter.FlushAsync(log,
+            (report, ct) => _auth.ReportBundleFailureAsync(token, report, ct), (_, _) => Task.CompletedTask);
+
+        Assert.Equal(2, await Flush());
+        Assert.Equal(0, await Flush());
+
+        var events = File.ReadAllLines(Path.Combine(_dir, "events.jsonl"));
+        Assert.DoesNotContain(events, e => e.Contains(_dir));
+        var reports = events.Select(e => JsonDocument.Parse(e).RootElement.GetProperty("body")).ToList();
+        Assert.Equal(["packaging", "staged_bundle_expired"], reports.Select(r => r.GetProperty("stage").GetString()));
+        Assert.Equal(".png", reports[0].GetProperty("missingFileExtension").GetString());
+        Assert.True(reports[0].GetProperty("zipPathKnown").GetBoolean());
+    }
+
+    [Fact]
+    public async Task Login_BelowTheMinimumVersion_ShowsTheForcedUpdateBanner_AndHoldsLoginBack()
+    {
+        await using var strict = await StartAsync("--min-version", "99.0.0");
+        var vm = Vm(app: strict);
+        (vm.SteamId, vm.Password) = (SteamId, "any");
+
+        await ((IAsyncRelayCommand)vm.LoginCommand).ExecuteAsync(null);
+
+        Assert.True(vm.IsUpdateAvailable);
+        Assert.Contains("99.0.0", vm.ForcedUpdateBannerText);
+        Assert.False(vm.IsAuthenticated || vm.IsAuthEnabled || vm.IsInputEnabled);
+    }
+
+    [Fact]
+    public Task OptionalUpdate_ShowsItsBannerAtStart_AndDismissingIt_IsRememberedForThatVersion() => HeadlessApp.Run(async () =>
+    {
+        using var vm = Vm(backgroundWork: true);
+        await Changed(vm, nameof(vm.IsOptionalUpdateAvailable));
+        Assert.True(vm.IsOptionalUpdateAvailable);
+        Assert.Equal("99.0.0", vm.OptionalUpdateVersion);
+
+        vm.DismissOptionalUpdateCommand.Execute(null);
+
+        Assert.False(vm.IsOptionalUpdateAvailable);
+        Assert.Equal("99.0.0", UserPreferences.GetDismissedUpdateVersion());
+        Assert.Equal(UpdateOutcome.Dismissed, UpdateEventLog.DrainAndTruncate().Single().Outcome);
+        await CheckForUpdate(vm);
+        Assert.False(vm.IsOptionalUpdateAvailable);
+    });
+
+    [Fact]
+    public Task CursorCapture_IsOffByDefault_AndTheChoiceIsKeptForTheNextStart() => HeadlessApp.Run(() =>
+    {
+        using var vm = Vm(backgroundWork: true);
+        Assert.True(vm.DisableCursorCapture);
+        vm.DisableCursorCapture = false;
+
+        Assert.False(UserPreferences.GetDisableCursorCapture());
+        using var next = Vm(backgroundWork: true);
+        Assert.False(next.DisableCursorCapture);
+    });
+
+    [Fact]
+    public async Task Profile_EnablesWithTheTypedName_SavesBioAndAvatar_PublishesUnderOneAccount_AndGoesPrivate()
+    {
+        var token = (await _auth.FirstLoginAsync(SteamId)).SessionToken!;
+        var otherToken = (await _auth.FirstLoginAsync(OtherId)).SessionToken!;
+        var profile = await _auth.GetProfileAsync(token);
+        Assert.Equal(("Alice", false), (profile.DisplayName, profile.Consented));
+
+        Assert.Equal("confirmation_mismatch", (await _auth.SetProfileConsentAsync(token, "Bob", profile.CurrentConsentVersion)).Error);
+        Assert.True((await _auth.SetProfileConsentAsync(token, "alice", profile.CurrentConsentVersion)).Success);
+        profile = await _auth.GetProfileAsync(token);
+        Assert.True(profile.Consented && profile.Publishes);
+        Assert.True((await _auth.SetBioAsync(token, "Rifle main.")).Success);
+        Assert.True((await _auth.UploadAvatarAsync(token, [1, 2, 3], "me.png")).Success);
+        Assert.Equal([1, 2, 3], File.ReadAllBytes(Path.Combine(_dir, "avatars", SteamId)));
+
+        // The owner's other account cannot publish while this one's profile is public.
+        var other = await _auth.GetProfileAsync(otherToken);
+        Assert.True(other.CanMakeMain && other.BlockedByOtherProfile);
+        Assert.False((await _auth.SetProfileMainAsync(otherToken)).Success);
+        Assert.True((await _auth.RevokeProfileAsync(token)).Success);
+        Assert.False((await _auth.GetProfileAsync(token)).Consented);
+        Assert.True((await _auth.SetProfileMainAsync(otherToken)).Success);
+        Assert.True((await _auth.GetProfileAsync(otherToken)).Publishes);
+    }
+
+    [Fact]
+    public Task DismissCommands_HideTheirBanners_AndTheSnapTapDismissalHoldsUntilTheStateRises() => HeadlessApp.Run(() =>
+    {
+        using var vm = Vm(backgroundWork: true);
+        Assert.True(vm.IsSnapTapAdvisoryVisible);
+        vm.DismissSnapTapAdvisoryCommand.Execute(null);
+        Assert.False(vm.IsSnapTapAdvisoryVisible);
+        using (var next = Vm(backgroundWork: true)) Assert.False(next.IsSnapTapAdvisoryVisible);
+        UserPreferences.SetSnapTapAdvisoryState(nameof(SnapTapAdvisoryState.Capable));
+        using (var risen = Vm(backgroundWork: true)) Assert.True(risen.IsSnapTapAdvisoryVisible);
+
+        vm.GeneratedPasswordDisplay = "generated";
+        Assert.True(vm.IsPasswordBannerVisible);
+        vm.DismissPasswordCommand.Execute(null);
+        Assert.False(vm.IsPasswordBannerVisible);
+
+        // No loss notice was loaded, so dismissing acknowledges nothing.
+        vm.IsBundleLossVisible = true;
+        vm.DismissBundleLossCommand.Execute(null);
+        Assert.False(vm.IsBundleLossVisible);
+        Assert.Null(UserPreferences.GetAcknowledgedBundleLossUtc());
+    });
+
+    [Fact]
+    public Task Close_WhileBundleWorkIsPending_WaitsForIt_ThenCloses() => HeadlessApp.Run(async () =>
+    {
+        var vm = Vm();
+        var window = Open(vm);
+        var closed = new TaskCompletionSource();
+        window.Closed += (_, _) => closed.TrySetResult();
+        var upload = vm.ClaimBundleWork();
+
+        window.Close();
+
+        Assert.True(window.IsVisible);
+        Assert.True(vm.IsClosing);
+        Assert.StartsWith("Finishing upload", vm.StatusText);
+        upload.Dispose();
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(20));
+    });
+}
