@@ -23,7 +23,8 @@ namespace ZalvaDex.Tests;
 /// <summary>
 /// The desktop app's jobs through its view model, windows and services, against the backend stand-in
 /// (latest version 99.0.0). User-level files go to a temp dir: the preferences through
-/// ELLEREL_AC_PREFS_PATH, the saved credential through XDG_DATA_HOME (LocalApplicationData on Linux).
+/// ELLEREL_AC_PREFS_PATH, the saved credential through XDG_DATA_HOME (LocalApplicationData on Linux),
+/// staged bundles through HOME (MyDocuments on Linux); the replayed session input is read from there.
 /// </summary>
 public sealed class DesktopJobsTests : IAsyncLifetime
 {
@@ -37,7 +38,8 @@ public sealed class DesktopJobsTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        foreach (var (name, value) in new[] { ("ELLEREL_AC_PREFS_PATH", Path.Combine(_dir, "prefs.json")), ("XDG_DATA_HOME", _dir) })
+        foreach (var (name, value) in new[] { ("ELLEREL_AC_PREFS_PATH", Path.Combine(_dir, "prefs.json")), ("XDG_DATA_HOME", _dir),
+                     ("HOME", _dir), (ReplayInputMonitor.ReplayVariable, Path.Combine(_dir, "replay.jsonl")) })
         {
             _savedEnv[name] = Environment.GetEnvironmentVariable(name);
             Environment.SetEnvironmentVariable(name, value);
@@ -99,6 +101,36 @@ public sealed class DesktopJobsTests : IAsyncLifetime
         Assert.Equal(0, SessionManager.SweepOrphanTempDirs(root, DateTime.UtcNow.AddDays(20)));
         Assert.Equal(1, SessionManager.SweepOrphanTempDirs(root, DateTime.UtcNow.AddDays(22)));
     }
+
+    [Fact]
+    public Task Session_StartsMonitoring_AndStopUploadsTheBundleWithItsVerdict_ThenDeletesIt() => HeadlessApp.Run(async () =>
+    {
+        // Opposing movement keys swapped 0.3 ms apart, ten times: null-cancel SOCD transitions.
+        File.WriteAllLines(Path.Combine(_dir, "replay.jsonl"), Enumerable.Range(0, 10).SelectMany(i => new[]
+        {
+            (Vk: 0x41, Down: true, Ms: 1000.0 * i), (Vk: 0x41, Down: false, Ms: 1000.0 * i + 120),
+            (Vk: 0x44, Down: true, Ms: 1000.0 * i + 120.3), (Vk: 0x44, Down: false, Ms: 1000.0 * i + 240),
+        }).Select(k => JsonSerializer.Serialize(new InputEvent
+        {
+            VirtualKey = k.Vk, IsKeyDown = k.Down, TimestampMs = k.Ms, TimestampTicks = (long)(k.Ms * 10_000),
+        })));
+        var vm = Vm();
+        (vm.SteamId, vm.Password) = (SteamId, (await _auth.FirstLoginAsync(SteamId)).GeneratedPassword!);
+        await ((IAsyncRelayCommand)vm.LoginCommand).ExecuteAsync(null);
+        var toggle = (IAsyncRelayCommand)vm.StartStopSessionCommand;
+
+        await toggle.ExecuteAsync(null);
+        Assert.True(vm.IsSessionActive);
+        await toggle.ExecuteAsync(null);
+
+        Assert.False(vm.IsSessionActive);
+        Assert.StartsWith("Session saved and uploaded", vm.StatusText);
+        var upload = File.ReadLines(Path.Combine(_dir, "events.jsonl")).Select(l => JsonDocument.Parse(l).RootElement)
+            .Single(e => e.GetProperty("kind").GetString() == "upload");
+        var verdict = JsonSerializer.Deserialize<VerdictSummary>(upload.GetProperty("body").GetProperty("fields").GetProperty("verdict").GetString()!)!;
+        Assert.Contains(verdict.Flags, f => f.Code == "socd_hold");
+        Assert.Empty(Directory.GetFiles(SessionManager.GetStagingDir(), "ELLEREL_AC_*.zip"));
+    });
 
     [Fact]
     public Task Privacy_OpensTheDisclosureWindow() => HeadlessApp.Run(() =>
