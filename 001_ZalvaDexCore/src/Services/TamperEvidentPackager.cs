@@ -53,38 +53,39 @@ public static class TamperEvidentPackager
     {
         var entries = new List<(string Name, byte[] Bytes, DateTime Modified)>();
         void Add(string name, byte[] bytes) => entries.Add((name, bytes, DateTime.Now));
+        void AddJson(string name, object? value) => Add(name, JsonSerializer.SerializeToUtf8Bytes(value));
 
-        Add("screenshots.json", JsonSerializer.SerializeToUtf8Bytes(session.Screenshots));
-        Add("capture_diagnostics.json", JsonSerializer.SerializeToUtf8Bytes(session.CaptureDiagnostics));
-        Add("socd_violations.json", JsonSerializer.SerializeToUtf8Bytes(session.SnapTapViolations));
-        Add("input_anomalies.json", JsonSerializer.SerializeToUtf8Bytes(session.InputAnomalies));
-        Add("mouse_anomalies.json", JsonSerializer.SerializeToUtf8Bytes(session.MouseAnomalies));
-        Add("mouse_bursts.json", JsonSerializer.SerializeToUtf8Bytes(session.MouseBursts));
-        Add("process_scans.json", JsonSerializer.SerializeToUtf8Bytes(session.ProcessScans));
-        Add("overlay_scans.json", JsonSerializer.SerializeToUtf8Bytes(session.OverlayScans));
-        Add("network_scans.json", JsonSerializer.SerializeToUtf8Bytes(session.NetworkScans));
-        Add("config_bind_findings.json", JsonSerializer.SerializeToUtf8Bytes(session.ConfigBindFindings));
-        Add("wheel_turbo_bursts.json", JsonSerializer.SerializeToUtf8Bytes(session.WheelTurboBursts));
-        Add("input_multiplication_bursts.json", JsonSerializer.SerializeToUtf8Bytes(session.InputMultiplicationBursts));
-        Add("scan_failures.json", JsonSerializer.SerializeToUtf8Bytes(session.ScanFailures));
+        AddJson("screenshots.json", session.Screenshots);
+        AddJson("capture_diagnostics.json", session.CaptureDiagnostics);
+        AddJson("socd_violations.json", session.SnapTapViolations);
+        AddJson("input_anomalies.json", session.InputAnomalies);
+        AddJson("mouse_anomalies.json", session.MouseAnomalies);
+        AddJson("mouse_bursts.json", session.MouseBursts);
+        AddJson("process_scans.json", session.ProcessScans);
+        AddJson("overlay_scans.json", session.OverlayScans);
+        AddJson("network_scans.json", session.NetworkScans);
+        AddJson("config_bind_findings.json", session.ConfigBindFindings);
+        AddJson("wheel_turbo_bursts.json", session.WheelTurboBursts);
+        AddJson("input_multiplication_bursts.json", session.InputMultiplicationBursts);
+        AddJson("scan_failures.json", session.ScanFailures);
         // Whole-object entries are written even when null ("null"), so a scan that produced
         // nothing still leaves its required entry in place and reads back as null.
-        Add("peripheral_scan.json", JsonSerializer.SerializeToUtf8Bytes(session.PeripheralScan));
-        Add("mouse_config.json", JsonSerializer.SerializeToUtf8Bytes(session.MouseConfig));
-        Add("game_file_integrity.json", JsonSerializer.SerializeToUtf8Bytes(session.GameFileIntegrity));
-        Add("final_game_file_integrity.json", JsonSerializer.SerializeToUtf8Bytes(session.FinalGameFileIntegrity));
-        Add("driver_scan.json", JsonSerializer.SerializeToUtf8Bytes(session.DriverScan));
-        Add("usb_devices.json", JsonSerializer.SerializeToUtf8Bytes(session.UsbDeviceScan));
-        Add("system_environment.json", JsonSerializer.SerializeToUtf8Bytes(session.SystemEnvironment));
-        Add("game_video_settings.json", JsonSerializer.SerializeToUtf8Bytes(session.GameVideoSettings));
-        Add("gpu_driver_profile.json", JsonSerializer.SerializeToUtf8Bytes(session.GpuDriverProfile));
-        Add("steam_active_user.json", JsonSerializer.SerializeToUtf8Bytes(session.SteamActiveUser));
-        Add("weapon_timeline.json", JsonSerializer.SerializeToUtf8Bytes(session.Weapons));
-        Add("socd_coverage.json", JsonSerializer.SerializeToUtf8Bytes(session.SocdCoverage));
-        Add("hardware_fingerprint.json", JsonSerializer.SerializeToUtf8Bytes(session.HardwareFingerprint));
+        AddJson("peripheral_scan.json", session.PeripheralScan);
+        AddJson("mouse_config.json", session.MouseConfig);
+        AddJson("game_file_integrity.json", session.GameFileIntegrity);
+        AddJson("final_game_file_integrity.json", session.FinalGameFileIntegrity);
+        AddJson("driver_scan.json", session.DriverScan);
+        AddJson("usb_devices.json", session.UsbDeviceScan);
+        AddJson("system_environment.json", session.SystemEnvironment);
+        AddJson("game_video_settings.json", session.GameVideoSettings);
+        AddJson("gpu_driver_profile.json", session.GpuDriverProfile);
+        AddJson("steam_active_user.json", session.SteamActiveUser);
+        AddJson("weapon_timeline.json", session.Weapons);
+        AddJson("socd_coverage.json", session.SocdCoverage);
+        AddJson("hardware_fingerprint.json", session.HardwareFingerprint);
         // Unrecorded coverage is written as null so the reader does not take zero counts as
         // measured.
-        Add("input_coverage.json", JsonSerializer.SerializeToUtf8Bytes(session.InputCoverageRecorded
+        AddJson("input_coverage.json", session.InputCoverageRecorded
             ? new InputCoverageReport
             {
                 Diagnostics = session.InputDiagnostics,
@@ -92,7 +93,7 @@ public static class TamperEvidentPackager
                 MotionPacketsUnfocused = session.MotionPacketsUnfocused,
                 MotionStartError = session.MotionStartError,
             }
-            : null));
+            : null);
 
         Add("input_log.jsonl", JsonLines(inputEvents));
         if (mouseEvents != null) Add("mouse_events.jsonl", JsonLines(mouseEvents));
@@ -100,7 +101,7 @@ public static class TamperEvidentPackager
         if (motion != null) Add(SessionBundleReader.MouseMotionEntry, JsonLines(motion));
 
         var verdict = SummaryGenerator.GenerateStructuredVerdict(session);
-        Add("verdict_summary.json", JsonSerializer.SerializeToUtf8Bytes(verdict));
+        AddJson("verdict_summary.json", verdict);
         Add("summary.txt", Encoding.UTF8.GetBytes(Summary(session, verdict, inputEvents.Count, inhumanReactionMs)));
 
         foreach (var folder in TempDirFolders)
@@ -131,7 +132,7 @@ public static class TamperEvidentPackager
         }
 
         var fileHashes = entries.ToDictionary(e => e.Name, e => Convert.ToHexStringLower(SHA256.HashData(e.Bytes)));
-        Add("manifest.json", JsonSerializer.SerializeToUtf8Bytes(new
+        AddJson("manifest.json", new
         {
             steamId = session.SteamId,
             machineName = session.MachineName,
@@ -147,7 +148,7 @@ public static class TamperEvidentPackager
             sessionEndReason = session.SessionEndReason,
             fileHashes,
             hmac = ManifestHmac(fileHashes, sessionKey),
-        }));
+        });
 
         using var zipBytes = new MemoryStream();
         using (var zip = new ZipArchive(zipBytes, ZipArchiveMode.Create, leaveOpen: true))
