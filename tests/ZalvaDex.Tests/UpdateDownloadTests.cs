@@ -27,6 +27,8 @@ public sealed class UpdateDownloadTests : IDisposable
     {
         _served = _package;
         UpdateService.ExePathOverride = Path.Combine(_dir, "ZalvaDex.exe");
+        File.WriteAllBytes(Exe, []);
+        File.SetUnixFileMode(Exe, File.GetUnixFileMode(Exe) | UnixFileMode.UserExecute);
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -87,6 +89,7 @@ public sealed class UpdateDownloadTests : IDisposable
         Assert.True(result.Success);
         Assert.Equal((Exe + ".new", "1.2.3"), (result.StagedPath, result.Version));
         Assert.Equal(_package, File.ReadAllBytes(Exe + ".new"));
+        Assert.Equal(File.GetUnixFileMode(Exe), File.GetUnixFileMode(Exe + ".new"));
         Assert.Equal((_package.Length, _package.Length), last);
         Assert.Equal(("/api/update/download?v=1.2.3", 0), Assert.Single(_downloads));
         Assert.Equal(UpdateOutcome.Success, LoggedOutcome());
@@ -126,7 +129,7 @@ public sealed class UpdateDownloadTests : IDisposable
 
         Assert.False(result.Success);
         Assert.Equal(expected, LoggedOutcome());
-        Assert.Empty(Directory.GetFiles(_dir));
+        Assert.Equal([Exe], Directory.GetFiles(_dir));
     }
 
     public void Dispose()

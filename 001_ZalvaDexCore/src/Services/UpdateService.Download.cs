@@ -74,6 +74,9 @@ public partial class UpdateService
 
             var staged = currentExe + ".new";
             File.Move(partial, staged, overwrite: true);
+            // Off Windows the relaunch needs the staged file to be executable like the current one.
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(staged, File.GetUnixFileMode(currentExe));
             UpdateEventLog.Append(UpdateOutcome.Success, AuthenticationService.ClientVersion, manifest.Version, "staged");
             return new UpdateDownloadResult { Success = true, StagedPath = staged, Version = manifest.Version };
         }
