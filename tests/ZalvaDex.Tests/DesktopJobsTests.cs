@@ -212,9 +212,10 @@ public sealed class DesktopJobsTests : IAsyncLifetime
 
         Assert.False(vm.IsOptionalUpdateAvailable);
         Assert.Equal("99.0.0", UserPreferences.GetDismissedUpdateVersion());
+        using var next = Vm(backgroundWork: true);
+        await CheckForUpdate(next);
+        Assert.False(next.IsOptionalUpdateAvailable || next.IsUpdateFailureVisible);
         Assert.Equal(UpdateOutcome.Dismissed, UpdateEventLog.DrainAndTruncate().Single().Outcome);
-        await CheckForUpdate(vm);
-        Assert.False(vm.IsOptionalUpdateAvailable);
     });
 
     [Fact]

@@ -1119,9 +1119,9 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
     private void SurfaceRecentUpdateFailure()
     {
         var last = UpdateEventLog.PeekLatest(TimeSpan.FromHours(24));
-        // Only a failed update within the last 24 hours is surfaced; a successful or older attempt
-        // shows nothing.
-        if (last is null || last.Outcome == UpdateOutcome.Success) return;
+        // Only a failed update within the last 24 hours is surfaced; a successful, dismissed or older
+        // attempt shows nothing.
+        if (last is null || last.Outcome is UpdateOutcome.Success or UpdateOutcome.Dismissed) return;
 
         var reason = last.Outcome switch
         {
