@@ -33,8 +33,6 @@ public sealed class BackendStandInTests : IAsyncLifetime
         return (app, new AuthenticationService(app.Urls.First()));
     }
 
-    private static HardwareFingerprint Pc(string composite) => new() { CompositeHwid = composite };
-
     [Fact]
     public async Task FirstLogin_GeneratesAPasswordOnce_AndOnlyForAnEnrolledId()
     {
@@ -84,17 +82,6 @@ public sealed class BackendStandInTests : IAsyncLifetime
         Assert.True(reset.Success);
         Assert.True((await _auth.LoginAsync(SteamId, reset.GeneratedPassword!)).Success);
         Assert.False((await _auth.LoginAsync(SteamId, first.GeneratedPassword!)).Success);
-    }
-
-    [Fact]
-    public async Task RecoverPassword_IsGrantedOnlyToThePcRecordedAtLogin()
-    {
-        await _auth.FirstLoginAsync(SteamId, Pc("pc-a"));
-        Assert.False((await _auth.RecoverPasswordAsync(SteamId, Pc("pc-b"))).Success);
-
-        var recovered = await _auth.RecoverPasswordAsync(SteamId, Pc("pc-a"));
-        Assert.True(recovered.Success);
-        Assert.True((await _auth.LoginAsync(SteamId, recovered.GeneratedPassword!)).Success);
     }
 
     [Fact]

@@ -133,6 +133,23 @@ public sealed class DesktopJobsTests : IAsyncLifetime
     });
 
     [Fact]
+    public Task ForgotPassword_OnThePcRecordedAtLogin_FillsInATemporaryPassword_AndAnotherPcIsRefused() => HeadlessApp.Run(async () =>
+    {
+        await _auth.FirstLoginAsync(OtherId, new HardwareFingerprint { CompositeHwid = "another-pc" });
+        using var vm = Vm();
+        (vm.SteamId, vm.Password) = (SteamId, (await _auth.FirstLoginAsync(SteamId)).GeneratedPassword!);
+        await ((IAsyncRelayCommand)vm.LoginCommand).ExecuteAsync(null);
+        var recover = (IAsyncRelayCommand)vm.RecoverPasswordCommand;
+
+        await recover.ExecuteAsync(null);
+        Assert.Equal(vm.GeneratedPasswordDisplay, vm.Password);
+        Assert.True((await _auth.LoginAsync(SteamId, vm.Password)).Success);
+        vm.SteamId = OtherId;
+        await recover.ExecuteAsync(null);
+        Assert.False((await _auth.LoginAsync(OtherId, vm.Password)).Success);
+    });
+
+    [Fact]
     public Task Privacy_OpensTheDisclosureWindow() => HeadlessApp.Run(() =>
     {
         var window = Open(Vm());

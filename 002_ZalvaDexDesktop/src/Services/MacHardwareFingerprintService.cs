@@ -35,7 +35,7 @@ public class MacHardwareFingerprintService : IHardwareFingerprinter
         return fingerprint;
     }
 
-    private static List<string> GetPhysicalMacAddresses()
+    internal static List<string> GetPhysicalMacAddresses()
     {
         var macs = new List<string>();
         try

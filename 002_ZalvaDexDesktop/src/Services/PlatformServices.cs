@@ -110,7 +110,7 @@ public static class PlatformServices
     }
 
     /// <summary>
-    /// Hardware fingerprinting for Windows or macOS.
+    /// Hardware fingerprinting for Windows or macOS; other systems get the stand-in in stubs/.
     /// </summary>
     public static IHardwareFingerprinter CreateHardwareFingerprinter()
     {
@@ -122,7 +122,7 @@ public static class PlatformServices
         {
             return new MacHardwareFingerprintService();
         }
-        throw new PlatformNotSupportedException("Hardware fingerprinting not implemented on this OS.");
+        return new MachineFileFingerprinter();
     }
 
     /// <summary>
