@@ -82,18 +82,18 @@ public sealed class LowLevelInputHooks : IDisposable
         _keyboardProc = KeyboardProc;
         _mouseProc = MouseProc;
         var keyboardHook = SetWindowsHookEx(WH_KEYBOARD_LL, _keyboardProc, module, 0);
-        if (keyboardHook == 0)
+        if (keyboardHook == nint.Zero)
             Diagnostics.HookInstallError = $"WH_KEYBOARD_LL: LastError={Marshal.GetLastWin32Error()}";
         var mouseHook = SetWindowsHookEx(WH_MOUSE_LL, _mouseProc, module, 0);
-        if (mouseHook == 0)
+        if (mouseHook == nint.Zero)
             Diagnostics.HookInstallError = $"WH_MOUSE_LL: LastError={Marshal.GetLastWin32Error()}";
-        Diagnostics.KeyboardHookInstalled = keyboardHook != 0;
-        Diagnostics.MouseHookInstalled = mouseHook != 0;
+        Diagnostics.KeyboardHookInstalled = keyboardHook != nint.Zero;
+        Diagnostics.MouseHookInstalled = mouseHook != nint.Zero;
 
         // "Message" is the system class for message-only windows; WM_INPUT is posted to this
         // thread's queue, so no window procedure of our own is needed.
         var window = CreateWindowEx(0, "Message", null, 0, 0, 0, 0, 0, HWND_MESSAGE, 0, 0, 0);
-        if (window == 0)
+        if (window == nint.Zero)
             MotionStartError = $"CreateWindowEx: LastError={Marshal.GetLastWin32Error()}";
         else if (!RegisterRawInputDevices([new RAWINPUTDEVICE { usUsagePage = 1, usUsage = 2, dwFlags = RIDEV_INPUTSINK, hwndTarget = window }],
                      1, (uint)Marshal.SizeOf<RAWINPUTDEVICE>()))
@@ -113,9 +113,9 @@ public sealed class LowLevelInputHooks : IDisposable
         finally
         {
             // Removed on the same thread that installed them.
-            if (keyboardHook != 0) UnhookWindowsHookEx(keyboardHook);
-            if (mouseHook != 0) UnhookWindowsHookEx(mouseHook);
-            if (window != 0)
+            if (keyboardHook != nint.Zero) UnhookWindowsHookEx(keyboardHook);
+            if (mouseHook != nint.Zero) UnhookWindowsHookEx(mouseHook);
+            if (window != nint.Zero)
             {
                 RegisterRawInputDevices([new RAWINPUTDEVICE { usUsagePage = 1, usUsage = 2, dwFlags = RIDEV_REMOVE }],
                     1, (uint)Marshal.SizeOf<RAWINPUTDEVICE>());
@@ -136,7 +136,7 @@ public sealed class LowLevelInputHooks : IDisposable
         if (foreground != _lastForeground)
         {
             _lastForeground = foreground;
-            _foregroundIsGame = foreground != 0 && foreground == DxgiCapture.FindGameWindow();
+            _foregroundIsGame = foreground != nint.Zero && foreground == DxgiCapture.FindGameWindow();
             GetWindowThreadProcessId(foreground, out var pid);
             _foregroundProgram = !_foregroundIsGame && ProcessNameResolver.TryResolvePath(pid, out var path) == ProcessNameResolver.Status.Ok
                 ? Path.GetFileName(path) : "unknown";

@@ -54,7 +54,7 @@ public sealed class MacKeyboardMonitor : IDisposable
             return;
         _running = true;
 
-        _thread = new Thread(ThreadProc) { Name = "ZalvaDex-MacKeyboardTap", IsBackground = true };
+        _thread = new Thread(ThreadProc) { Name = "ELLEREL-MacKeyboardTap", IsBackground = true };
         _thread.Start();
     }
 

@@ -173,7 +173,7 @@ public static class NvapiDriverProfile
     private static T Get<T>(uint id) where T : Delegate
     {
         var fn = nvapi_QueryInterface(id);
-        if (fn == 0)
+        if (fn == nint.Zero)
             throw new EntryPointNotFoundException($"nvapi_QueryInterface(0x{id:X8}) returned null");
         return Marshal.GetDelegateForFunctionPointer<T>(fn);
     }

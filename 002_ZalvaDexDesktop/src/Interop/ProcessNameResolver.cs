@@ -30,7 +30,7 @@ public static class ProcessNameResolver
     {
         path = "";
         var handle = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (handle == 0)
+        if (handle == nint.Zero)
             return Status.OpenFailed;
 
         try

@@ -87,7 +87,7 @@ public static class SignatureVerifier
                     continue;
 
                 var catInfo = CryptCATAdminEnumCatalogFromHash(catAdmin, hash, hashSize, 0, 0);
-                if (catInfo == 0)
+                if (catInfo == nint.Zero)
                     continue;
                 try
                 {

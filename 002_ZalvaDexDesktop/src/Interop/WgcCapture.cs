@@ -81,7 +81,7 @@ public sealed class WgcCapture : IDisposable
         try
         {
             var hwnd = DxgiCapture.FindGameWindow();
-            if (hwnd == 0) return false;
+            if (hwnd == nint.Zero) return false;
 
             Marshal.ThrowExceptionForHR(D3D11CreateDevice(
                 0, D3D_DRIVER_TYPE_HARDWARE, 0, D3D11_CREATE_DEVICE_BGRA_SUPPORT, 0, 0,
@@ -168,15 +168,15 @@ public sealed class WgcCapture : IDisposable
             frame = TakeNewestFrame();
             long deadline = Environment.TickCount64 + FreshFrameWaitMs;
             nint fresh;
-            while ((fresh = TakeNewestFrame()) == 0 && Environment.TickCount64 < deadline)
+            while ((fresh = TakeNewestFrame()) == nint.Zero && Environment.TickCount64 < deadline)
                 Thread.Sleep(5);
-            if (fresh != 0)
+            if (fresh != nint.Zero)
             {
                 CloseAndRelease(frame);
                 frame = fresh;
             }
 
-            var bitmap = frame == 0 ? null : CopyFrameToBitmap(frame);
+            var bitmap = frame == nint.Zero ? null : CopyFrameToBitmap(frame);
             nullReason = bitmap is null ? CaptureNullReason.WgcSourceMissing : CaptureNullReason.None;
             return bitmap;
         }
@@ -205,14 +205,14 @@ public sealed class WgcCapture : IDisposable
     public void SetCursorCapture(bool enabled)
     {
         _cursorCapture = enabled;
-        if (_session != 0) ApplyCursorCapture();
+        if (_session != nint.Zero) ApplyCursorCapture();
     }
 
     /// <summary>True while the game window is still on the monitor this session captures.</summary>
     public bool MonitorStillMatchesGameWindow()
     {
         var hwnd = DxgiCapture.FindGameWindow();
-        return hwnd != 0 && MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST) == _monitor;
+        return hwnd != nint.Zero && MonitorFromWindow(hwnd, MONITOR_DEFAULTTONEAREST) == _monitor;
     }
 
     public void Dispose()
@@ -226,7 +226,7 @@ public sealed class WgcCapture : IDisposable
     private nint TakeNewestFrame()
     {
         nint newest = 0;
-        while (Vtbl<GetPtrDelegate>(_pool, 7)(_pool, out var next) >= 0 && next != 0)
+        while (Vtbl<GetPtrDelegate>(_pool, 7)(_pool, out var next) >= 0 && next != nint.Zero)
         {
             CloseAndRelease(newest);
             newest = next;
@@ -318,7 +318,7 @@ public sealed class WgcCapture : IDisposable
     /// at once rather than whenever the last reference goes.</summary>
     private static void CloseAndRelease(nint obj)
     {
-        if (obj == 0) return;
+        if (obj == nint.Zero) return;
         if (Marshal.QueryInterface(obj, in IID_IClosable, out var closable) >= 0)
         {
             Vtbl<NoArgDelegate>(closable, 6)(closable);
@@ -329,7 +329,7 @@ public sealed class WgcCapture : IDisposable
 
     private static void Release(nint comPtr)
     {
-        if (comPtr != 0)
+        if (comPtr != nint.Zero)
             Marshal.Release(comPtr);
     }
 
