@@ -141,6 +141,8 @@ public sealed class DesktopJobsTests : IAsyncLifetime
         await ((IAsyncRelayCommand)vm.LoginCommand).ExecuteAsync(null);
         var recover = (IAsyncRelayCommand)vm.RecoverPasswordCommand;
 
+        // Forgot PW sends the Steam ID as typed.
+        vm.SteamId = "76561198000000001";
         await recover.ExecuteAsync(null);
         Assert.Equal(vm.GeneratedPasswordDisplay, vm.Password);
         Assert.True((await _auth.LoginAsync(SteamId, vm.Password)).Success);
