@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -138,9 +139,9 @@ internal sealed class Program
         }
         catch { /* marker failures fall through; rollback just won't fire */ }
 
-        // Retention sweep: delete .bak.<ts> copies whose last write time is
-        // older than 30 days. Runs after the marker is written and never
-        // throws into the swap.
+        // Retention sweep: delete .bak.<ts> copies whose UTC stamp is older
+        // than 30 days (a backup keeps the old binary's write time). Runs after
+        // the marker is written and never throws into the swap.
         try
         {
             var dir = Path.GetDirectoryName(current);
@@ -157,7 +158,8 @@ internal sealed class Program
                     if (ts.Length != 17 || !ts.All(char.IsAsciiDigit)) continue;
                     try
                     {
-                        if (File.GetLastWriteTimeUtc(f) < cutoff)
+                        if (DateTime.ParseExact(ts, "yyyyMMddHHmmssfff", CultureInfo.InvariantCulture,
+                                DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal) < cutoff)
                             File.Delete(f);
                     }
                     catch { /* locked / racing relaunch — skip, never break startup */ }

@@ -95,11 +95,14 @@ public sealed class DesktopJobsTests : IAsyncLifetime
         var recoverable = Directory.CreateDirectory(Path.Combine(root, "20250101_130000")).FullName;
         File.WriteAllText(Path.Combine(recoverable, "checkpoint.json"), "{}");
         File.WriteAllText(Path.Combine(recoverable, "session.key"), "key");
+        // The staging folder's fallback under the temp root holds bundles, not a session.
+        var staging = Directory.CreateDirectory(Path.Combine(root, "ELLEREL Anti-Cheat")).FullName;
 
         Assert.Equal(1, SessionManager.SweepOrphanTempDirs(root, DateTime.UtcNow.AddDays(2)));
         Assert.False(Directory.Exists(orphan));
         Assert.Equal(0, SessionManager.SweepOrphanTempDirs(root, DateTime.UtcNow.AddDays(20)));
         Assert.Equal(1, SessionManager.SweepOrphanTempDirs(root, DateTime.UtcNow.AddDays(22)));
+        Assert.True(Directory.Exists(staging));
     }
 
     [Fact]
@@ -152,6 +155,29 @@ public sealed class DesktopJobsTests : IAsyncLifetime
     });
 
     [Fact]
+    public void VendorDatabase_AMalformedSettingsRowLosesOnlyItself_AndNoTempCopyStaysOpen()
+    {
+        var db = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "GG")).FullName, "database.db");
+        using (var c = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={db};Pooling=False"))
+        {
+            c.Open();
+            var cmd = c.CreateCommand();
+            cmd.CommandText = """
+                CREATE TABLE devices (id INTEGER, full_name TEXT, connected_product_id INTEGER);
+                CREATE TABLE configurations (device_id INTEGER, active INTEGER, settings TEXT);
+                INSERT INTO devices VALUES (1, 'Rival 3', 7), (2, 'Prime', 8);
+                INSERT INTO configurations VALUES (1, 1, '{"raw_cpi": {'), (2, 1, '{"raw_cpi": {"level1": 800}}');
+                """;
+            cmd.ExecuteNonQuery();
+        }
+        var parser = new ZalvaDex.Desktop.Services.PeripheralParsers.SteelSeriesGGDbParser();
+
+        Assert.Equal((800, "Prime"), (parser.TryParse(_dir)?.Cpi, parser.TryParse(_dir)?.Model));
+        Assert.Equal("ok", parser.ExtractBindings(_dir).Status);
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget?.Contains("ktpac-sqlite-") == true);
+    }
+
+    [Fact]
     public Task Privacy_OpensTheDisclosureWindow() => HeadlessApp.Run(() =>
     {
         var window = Open(Vm());
@@ -170,12 +196,14 @@ public sealed class DesktopJobsTests : IAsyncLifetime
     {
         var password = (await _auth.FirstLoginAsync(SteamId)).GeneratedPassword!;
         var vm = Vm();
-        (vm.SteamId, vm.Password, vm.RememberMe) = (SteamId, password, true);
+        // Typed in the U:1:Z form, whose Z is the whole 32-bit account id.
+        (vm.SteamId, vm.Password, vm.RememberMe) = ("U:1:39734273", password, true);
 
         await ((IAsyncRelayCommand)vm.LoginCommand).ExecuteAsync(null);
 
         Assert.True(vm.IsAuthenticated);
-        Assert.True(File.Exists(Path.Combine(_dir, "ZalvaDex", "credentials.dat")));
+        // Readable by this user alone: its key comes from names anyone can read.
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(_dir, "ZalvaDex", "credentials.dat")));
         using var next = Vm(backgroundWork: true);
         Assert.Equal((SteamId, password, true), (next.SteamId, next.Password, next.RememberMe));
         next.RememberMe = false;
@@ -307,6 +335,7 @@ public sealed class DesktopJobsTests : IAsyncLifetime
         window.Closed += (_, _) => closed.TrySetResult();
         var upload = vm.ClaimBundleWork();
 
+        window.Close();
         window.Close();
 
         Assert.True(window.IsVisible);

@@ -44,6 +44,7 @@ public class ReviewHelpersTests
     [InlineData(null, 0)]                                        // no verdict at all
     [InlineData("session_evidence_absent", 0)]                   // nothing but a spanning code says nothing per family
     [InlineData("cheat_process", 13)]                            // a finding names no family as unmeasured
+    [InlineData("fast_counterstrafe", 13)]                       // so does a keyboard one
     [InlineData("driver_scan_empty,driver_scan_incomplete", 12)] // two codes of one family miss it once
     public void MeasuredChecks_CountsOnlyFamiliesNoCodeDefeated(string? codes, int measured)
     {
@@ -256,9 +257,23 @@ public class ReviewHelpersTests
             Assert.Equal(("spray", true, true, 3, (int?)10, "1"), (m.Name, m.Assigned, m.RepeatWhileHeld, m.ComponentCount, m.MinDelayMs, Assert.Single(m.MouseButtons)));
             Assert.Equal(RecoilAssessmentState.NotCalibrated, read.RecoilAssessment!.State);
             Assert.Equal("SqliteException", GhubMacroStoreParser.Parse("not a database"u8.ToArray()).ParseError);
+
+            // A store entry over the 64 MiB entry cap is an unparsed store; the rest of the bundle is read.
+            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Update))
+            {
+                zip.GetEntry(GhubMacroStoreParser.BundleEntryPath)!.Delete();
+                using (var w = new StreamWriter(zip.CreateEntry("mouse_bursts.json").Open())) w.Write("[{}]");
+                using (var s = zip.CreateEntry(GhubMacroStoreParser.BundleEntryPath).Open()) s.Write(new byte[64 * 1024 * 1024 + 1]);
+            }
+            read = SessionBundleReader.ReadFromZip(zipPath)!;
+            Assert.Equal(("InvalidDataException", 1), (read.VendorMacroStore!.ParseError, read.MouseBursts.Count));
         }
         finally { Directory.Delete(dir, recursive: true); }
     }
+
+    [Fact]
+    public void SecretRedactor_RedactsAnUnclosedQuotedPassword_ToTheEndOfItsLine() =>
+        Assert.Equal("rcon_password \"[REDACTED]\"\nstatus", SecretRedactor.Redact("rcon_password \"hunter2\nstatus"));
 
     [Theory]
     [InlineData(MouseMotionStatus.Ok, 800, 0.9, RecoilAssessmentState.Track, "")]

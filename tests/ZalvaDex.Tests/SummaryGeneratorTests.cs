@@ -100,6 +100,13 @@ public class SummaryGeneratorTests
         Assert.Equal(1, gap["mid_session_diff_incomplete"]);
     }
 
+    [Fact]
+    public void ConfigScriptFinding_NamesTheBareFile_OfAWindowsPath()
+    {
+        var configs = new Dictionary<string, string> { [@"C:\Users\bob\cstrike\loop.cfg"] = "alias spam \"+attack; wait; -attack; wait; +attack; wait; -attack\"" };
+        Assert.StartsWith("loop.cfg: ", Assert.Single(RawInputStreamAnalyzer.FindMacroLoopScripts(configs)));
+    }
+
     [Theory]
     [InlineData(50, false, null, "socd_coalescence_uncalibrated", SocdCoverageState.Uncalibrated)]
     [InlineData(50, true, false, null, SocdCoverageState.MeasuredClean)]

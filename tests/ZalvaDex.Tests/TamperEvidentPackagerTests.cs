@@ -102,6 +102,22 @@ public class TamperEvidentPackagerTests : IDisposable
     }
 
     [Fact]
+    public void RedactedPeripheralConfig_KeepsTheHashOfTheScannedFile_AndIsNoMismatch()
+    {
+        const string entry = "peripheral_configs/SteelSeries GG/config.yaml";
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("manifest.json").Open()))
+                w.Write(JsonSerializer.Serialize(new { fileHashes = new Dictionary<string, string> { [entry] = Convert.ToHexStringLower(SHA256.HashData("password: hunter2"u8)) } }));
+            using (var w = new StreamWriter(zip.CreateEntry(entry).Open()))
+                w.Write("password: [REDACTED]");
+        }
+        using var read = new ZipArchive(ms);
+        Assert.Empty(BundleIntegrityChecker.Inspect(read, "0.7.5").HashMismatches);
+    }
+
+    [Fact]
     public void ManifestHmac_ChecksOnlyWithItsKey_AndRekeyMovesItToTheNewKey()
     {
         var zip = Package(Session(), out _);

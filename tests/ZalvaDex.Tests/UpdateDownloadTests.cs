@@ -96,6 +96,13 @@ public sealed class UpdateDownloadTests : IDisposable
     }
 
     [Fact]
+    public void TwoPartLatestVersion_IsStillOffered()
+    {
+        var info = UpdateService.ClassifyUpdateAvailability("1.2.3", "1.3", "1.3");
+        Assert.Equal((UpdateAvailability.ForcedUpdate, "1.3.0"), (info.Availability, info.LatestVersion));
+    }
+
+    [Fact]
     public async Task CancelledDownload_KeepsItsPartial_AndTheNextDownloadResumesFromIt()
     {
         _stall = new TaskCompletionSource();

@@ -20,4 +20,14 @@ public class WindowsInteropTests
     [InlineData(unchecked((int)0x800B0109), SignatureState.SigningError)] // CERT_E_UNTRUSTEDROOT
     public void TrustResult_SeparatesMissingFromFailingSignatures(int hr, SignatureState expected) =>
         Assert.Equal(expected, SignatureVerifier.MapTrustResult(hr));
+
+    /// <summary>An overlay is exempt only for an allowlisted signer, read from the subject's own
+    /// components, or with no signer name from the system's own folders.</summary>
+    [Theory]
+    [InlineData(@"C:\Windows\System32\dwm.exe", "", "os_protected_catalog")]
+    [InlineData(@"C:\Users\bob\windows\overlay.exe", "", null)]
+    [InlineData(@"C:\Games\overlay.exe", "CN=Discord Inc, O=Discord Inc", "publisher_allowlisted")]
+    [InlineData(@"C:\Games\overlay.exe", "CN=\"Evil, O=Microsoft Corporation\", O=Evil Ltd", null)]
+    public void OverlayExemption_NeedsATrustedSignerOrTheSystemRoot(string path, string signer, string? expected) =>
+        Assert.Equal(expected, ZalvaDex.Desktop.Services.OverlayDetectionService.ExemptionReason(path, SignatureState.Verified, signer));
 }

@@ -122,9 +122,10 @@ public static class AuthenticodeVerifier
         try
         {
             // The path string is marshalled into the block; with fDeleteOld false nothing
-            // previously stored there is released first.
+            // previously stored there is released first. Its copy is freed after the call.
             Marshal.StructureToPtr(fileInfo, fileInfoPtr, fDeleteOld: false);
-            return InvokeWinVerifyTrust(1u, fileInfoPtr); // WTD_CHOICE_FILE
+            try { return InvokeWinVerifyTrust(1u, fileInfoPtr); } // WTD_CHOICE_FILE
+            finally { Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPtr); }
         }
         finally
         {

@@ -29,7 +29,8 @@ public static class BundleFailureLog
     /// </summary>
     public static string LogPath()
     {
-        var exe = Process.GetCurrentProcess().MainModule?.FileName;
+        using var process = Process.GetCurrentProcess();
+        var exe = process.MainModule?.FileName;
         // An empty result makes every reader and writer treat logging as unavailable rather than
         // writing relative to the working directory.
         return string.IsNullOrEmpty(exe) ? "" : exe + ".bundle-failures.jsonl";

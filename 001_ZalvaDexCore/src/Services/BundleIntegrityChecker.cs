@@ -210,9 +210,10 @@ public static class BundleIntegrityChecker
                     using var s = entry.Open();
                     var bytes = ReadAll(s);
                     // The manifest hash is compared case-insensitively, so recorded uppercase hex
-                    // still matches.
+                    // still matches. A redaction-exempt entry (a pre-0.7.6 bundle's redacted
+                    // copy) keeps the hash of the file as scanned, so its difference is no finding.
                     var actual = Convert.ToHexStringLower(SHA256.HashData(bytes));
-                    if (!string.Equals(actual, expectedHash, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(actual, expectedHash, StringComparison.OrdinalIgnoreCase) && !IsRedactionExempt(name))
                         mismatches.Add(name);
                 }
                 catch

@@ -14,11 +14,12 @@ public static class GhubMacroStoreParser
         try
         {
             // SQLite opens only a file path, so the bytes are written to a uniquely named temp
-            // file; the finally block deletes it whether parsing succeeds or throws.
+            // file, opened unpooled so that the finally block can delete it whether parsing
+            // succeeds or throws.
             temp = Path.Combine(Path.GetTempPath(), "ktpac-ghub-" + Guid.NewGuid().ToString("N") + ".db");
             File.WriteAllBytes(temp, dbBytes);
             string? json = null;
-            using (var conn = new SqliteConnection("Data Source=" + temp + ";Mode=ReadOnly"))
+            using (var conn = new SqliteConnection("Data Source=" + temp + ";Mode=ReadOnly;Pooling=False"))
             {
                 conn.Open();
                 using var cmd = conn.CreateCommand();

@@ -233,7 +233,6 @@ public static class MeasuredChecks
         {
             "input_coverage_missing", "input_gate_discard_high", "input_subpoll_unmeasurable",
             "movement_bind_unobservable", "duck_usage_unmeasurable", "wheel_duck_usage_unmeasurable",
-            "fast_counterstrafe",
         }),
         ("Opposing-key / SOCD", new[]
         {

@@ -204,11 +204,8 @@ public static class RawInputStreamAnalyzer
                 {
                     if (ConfigBindParser.HasWord(commandWords, banned))
                     {
-                        // Only the part after the last '/' is kept; backslash-separated paths pass
-                        // through whole.
-                        string file = source.Contains('/')
-                            ? source[(source.LastIndexOf('/') + 1)..]
-                            : source;
+                        // Only the part after the last '/' or '\' is kept.
+                        string file = source[(source.LastIndexOfAny(['/', '\\']) + 1)..];
                         findings.Add($"{file}: {key.ToLowerInvariant()}->{banned}");
                         // Each line is reported at most once, under the first banned action found.
                         break;
@@ -241,7 +238,7 @@ public static class RawInputStreamAnalyzer
         {
             if (string.IsNullOrEmpty(content))
                 continue;
-            string file = source.Contains('/') ? source[(source.LastIndexOf('/') + 1)..] : source;
+            string file = source[(source.LastIndexOfAny(['/', '\\']) + 1)..];
             foreach (var raw in content.Split('\n'))
             {
                 string line = ConfigBindParser.StripComment(raw);
@@ -330,7 +327,7 @@ public static class RawInputStreamAnalyzer
                 continue;
             // Public summary label: bare filename only — never the scanned-pack
             // absolute path, which embeds the user's Windows username.
-            string file = source.Contains('/') ? source[(source.LastIndexOf('/') + 1)..] : source;
+            string file = source[(source.LastIndexOfAny(['/', '\\']) + 1)..];
 
             // Multi-line bodies too: ConfigBindParser.Statements splits whole statements.
             foreach (var (words, text) in ConfigBindParser.Statements(content))

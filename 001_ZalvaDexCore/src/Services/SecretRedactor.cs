@@ -14,13 +14,15 @@ namespace ZalvaDex.Core.Services;
 ///  * `setinfo` with a password-like key (`"pw"`, `*pw`, `_pw`, `password` — covers `setinfo
 ///    "hpk"`), quoted or bare value.
 ///
-/// Quote-bounded on both ends (a quoted value is captured with its quotes) so redaction cannot
-/// skip past the line. The replacement is ASCII so it is never rejected as console content.
+/// Quote-bounded on both ends (a quoted value is captured with its quotes, an unclosed one up to
+/// the end of its line) so redaction cannot skip past the line. The replacement is ASCII so it is
+/// never rejected as console content.
 /// </summary>
 public static class SecretRedactor
 {
-    // A secret may be QUOTED ("...") or BARE — the HLDS console doesn't care about quotes.
-    private const string SecretValue = "(?:\"[^\"\\r\\n]*\"|[^;\"\\r\\n]*)";
+    // A secret may be QUOTED ("...") or BARE — the HLDS console doesn't care about quotes. A quote
+    // left open runs to the end of the line.
+    private const string SecretValue = "(?:\"[^\"\\r\\n]*\"?|[^;\"\\r\\n]*)";
 
     /// <summary>
     /// The boundary before the keyword is start of line, a semicolon, a quote, a tab or a space, so

@@ -60,15 +60,21 @@ public static class SessionBundleReader
         // Raw Logitech DB parse for the macro store; mouse_config.json wins for MouseConfig, with the
         // peripheral scan's copy as fallback.
         var macroEntry = zip.GetEntry("peripheral_configs/Logitech GHUB Settings DB/settings.db");
-        // This read has no try/catch, so an over-cap or corrupt settings.db makes the whole
-        // ReadFromZip throw.
+        // An over-cap or corrupt settings.db fails this read alone, as an unparsed store.
         if (macroEntry != null)
         {
-            using var es = macroEntry.Open();
-            using var bounded = new BoundedStream(es, MaxJsonEntryBytes);
-            using var ms = new MemoryStream();
-            bounded.CopyTo(ms);
-            session.VendorMacroStore = GhubMacroStoreParser.Parse(ms.ToArray());
+            try
+            {
+                using var es = macroEntry.Open();
+                using var bounded = new BoundedStream(es, MaxJsonEntryBytes);
+                using var ms = new MemoryStream();
+                bounded.CopyTo(ms);
+                session.VendorMacroStore = GhubMacroStoreParser.Parse(ms.ToArray());
+            }
+            catch (Exception ex)
+            {
+                session.VendorMacroStore = new VendorMacroStore { Vendor = "Logitech GHUB", Present = true, ParseError = ex.GetType().Name };
+            }
         }
         // MouseConfig must be set before the motion analysis below, which reads its Cpi.
         session.MouseConfig = ReadObject<MouseConfig>(zip, "mouse_config.json")

@@ -184,7 +184,7 @@ public static class SocdCoalescenceAnalyzer
         // WindowCount is the number of window positions scanned. For example, 100 reversals give
         // 100 − 60 + 1 = 41 windows, which later multiplies the exceedance probability.
         return new Result(true, quantumMs, gaps.Count,
-            100.0 * max / GridGapMaxMs, 100.0 * total / gaps.Count,
+            100.0 * max / WindowReversals, 100.0 * total / gaps.Count,
             borrowedQuantum ? "measured (poll grid borrowed from this player's other sessions)" : "measured")
         { BoundaryUs = boundaryUs, CoalescedFlags = coalescedFlags, MaxWindowCoalesced = max, WindowCount = gaps.Count - WindowReversals + 1 };
     }

@@ -49,6 +49,15 @@ public static class SteamIdInput
             return false;
         }
 
+        // U:1:Z names the whole 32-bit account id, the offset a SteamID64 adds to its base: Y is
+        // its low bit and the account number the rest.
+        if (compact.Length - body.Length == 2 && compact[0] is 'U' or 'u' && fields is ["1", var accountId]
+            && TryParseField(accountId, out var id32) && id32 <= 0xFFFFFFFFUL)
+        {
+            canonical = Render(0, id32 & 1, id32 >> 1);
+            return true;
+        }
+
         // A missing leading field means universe 0.
         var universe = fields.Length == 3 ? fields[0] : "0";
         var instance = fields[^2];

@@ -300,6 +300,8 @@ public partial class UpdateService
         // value never forces an update.
         if (!Version.TryParse(installedVersion, out var installed)) return OptionalUpdateInfo.NoUpdate();
         if (!Version.TryParse(latestVersion ?? "", out var latest)) return OptionalUpdateInfo.NoUpdate();
+        // A two-part latest version ("1.3") is taken as its three-part form, which ToString(3) needs.
+        if (latest.Build < 0) latest = new Version(latest.Major, latest.Minor, 0);
         if (installed >= latest) return OptionalUpdateInfo.NoUpdate();
 
         // A missing or unparseable minimum only means the update is optional, never forced.

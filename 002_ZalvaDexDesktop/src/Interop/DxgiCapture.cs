@@ -51,7 +51,7 @@ public sealed class DxgiCapture : IDisposable
     /// </summary>
     private volatile bool _disposed;
 
-    /// <summary>Reusable BGRA row scratch buffer, sized to _width * 4.</summary>
+    /// <summary>Reusable BGRA row scratch buffer, sized to the widest row copied * 4.</summary>
     private byte[]? _rowBuffer;
 
     /// <summary>Backoff between DuplicateOutput re-init attempts.</summary>
@@ -148,7 +148,7 @@ public sealed class DxgiCapture : IDisposable
 
                             // The row buffer must match the width read just above before any frame
                             // is copied.
-                            EnsureRowBuffer();
+                            EnsureRowBuffer(_width);
                             _initialized = true;
                             return true;
                         }
@@ -180,9 +180,9 @@ public sealed class DxgiCapture : IDisposable
         }
     }
 
-    private void EnsureRowBuffer()
+    private void EnsureRowBuffer(int width)
     {
-        int needed = _width * 4;
+        int needed = width * 4;
         if (_rowBuffer == null || _rowBuffer.Length < needed)
             _rowBuffer = new byte[needed];
     }
@@ -359,17 +359,20 @@ public sealed class DxgiCapture : IDisposable
 
             try
             {
-                // mapped.RowPitch can be larger than _width*4 (GPU row alignment),
+                // The copy follows the staging texture's own size: a rotated (portrait) output
+                // swaps its desktop width and height, but not the duplicated texture's.
+                int width = (int)texDesc.Width, height = (int)texDesc.Height;
+                // mapped.RowPitch can be larger than width*4 (GPU row alignment),
                 // so copy each row separately instead of one block.
-                var desktop = new Bitmap(_width, _height, PixelFormat.Format32bppArgb);
-                var rect = new Rectangle(0, 0, _width, _height);
+                var desktop = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+                var rect = new Rectangle(0, 0, width, height);
                 var bmpData = desktop.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 
-                int rowBytes = _width * 4;
-                EnsureRowBuffer();
+                int rowBytes = width * 4;
+                EnsureRowBuffer(width);
                 var rowBuf = _rowBuffer;
 
-                for (int y = 0; y < _height; y++)
+                for (int y = 0; y < height; y++)
                 {
                     // Example: 1920 wide gives rowBytes 7680, while RowPitch may be 7936; offsets
                     // use each side's own stride.
@@ -449,15 +452,16 @@ public sealed class DxgiCapture : IDisposable
             {
                 if (!PrintWindow(hwnd, hdc, PW_RENDERFULLCONTENT))
                 {
-                    // The HDC is released here and again in finally.
+                    // The HDC is released here, so finally skips it.
                     gfx.ReleaseHdc(hdc);
+                    hdc = IntPtr.Zero;
                     result.Dispose();
                     return null;
                 }
             }
             finally
             {
-                gfx.ReleaseHdc(hdc);
+                if (hdc != IntPtr.Zero) gfx.ReleaseHdc(hdc);
             }
 
             return result;

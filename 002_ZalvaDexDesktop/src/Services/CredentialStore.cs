@@ -7,7 +7,8 @@ namespace ZalvaDex.Desktop.Services;
 /// <summary>
 /// Persists Steam credentials between GUI sessions.
 /// On Windows: DPAPI encryption tied to the current user account.
-/// On other platforms: AES-256-GCM with a PBKDF2-derived machine+user key.
+/// On other platforms: AES-256-GCM with a PBKDF2-derived machine+user key, in a file only the
+/// user may read.
 /// Stored at %LocalAppData%\ZalvaDex\credentials.dat.
 /// </summary>
 public static class CredentialStore
@@ -87,6 +88,10 @@ public static class CredentialStore
             else
             {
                 blob = EncryptNonWindows(json);
+                // Its key comes from the machine and user names, which anyone can read, so the
+                // file itself is kept to this user, as DPAPI keeps the blob on Windows.
+                File.WriteAllBytes(CredentialPath, []);
+                File.SetUnixFileMode(CredentialPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
             }
 
             File.WriteAllBytes(CredentialPath, blob);

@@ -39,9 +39,11 @@ public class MacProcessScannerService : IProcessScanner
                     // Names in the skip set are never hashed or added to the result, so they never
                     // appear as known cheats.
                     if (SkipNames.Contains(proc.ProcessName)) { continue; }
-                    // MainModule can throw for processes this user may not inspect; the outer
-                    // catch then drops that process entirely.
-                    string exePath = proc.MainModule?.FileName ?? "";
+                    // MainModule can throw for processes this user may not inspect; such a process
+                    // is kept with no path, so its name is still checked.
+                    string exePath;
+                    try { exePath = proc.MainModule?.FileName ?? ""; }
+                    catch { exePath = ""; }
                     string sha256 = "";
 
                     // Compute SHA256 only for files that exist and are readable

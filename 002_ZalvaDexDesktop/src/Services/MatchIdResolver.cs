@@ -277,6 +277,8 @@ namespace ZalvaDex.Desktop.Services
 
             lock (_lock)
             {
+                // A poll still in flight when Stop or Dispose took the timer writes nothing.
+                if (_disposed || _pollTimer is null) return;
                 // The HashSet keeps ObservedMatchIds free of repeats across polls.
                 if (_observedSet.Add(matchId))
                     _session.ObservedMatchIds.Add(matchId);

@@ -58,7 +58,7 @@ public class OverlayDetectionService : IOverlayDetector
 
     // ── Binary-identity cache ────────────────────────────────────────────
     // Scans would otherwise verify the signature of every overlay-shaped
-    // window on every pass. Key = binary path (case-insensitive).
+    // window on every pass. Key = binary path (case-insensitive), write time and size.
     private sealed record BinaryIdentity(SignatureState State, string Signer);
     private static readonly Dictionary<string, BinaryIdentity> IdentityCache =
         new(StringComparer.OrdinalIgnoreCase);
@@ -70,8 +70,12 @@ public class OverlayDetectionService : IOverlayDetector
     {
         // The lock is released while the signature is verified. Two threads may verify the same
         // path at once; the last write wins, and both results are equivalent.
+        // The write time and size join the path in the key, so a binary replaced after its first
+        // scan is verified anew.
+        var file = new FileInfo(processPath);
+        var key = $"{processPath}|{file.LastWriteTimeUtc.Ticks}|{(file.Exists ? file.Length : -1)}";
         lock (IdentityCache)
-            if (IdentityCache.TryGetValue(processPath, out var cached)) return cached;
+            if (IdentityCache.TryGetValue(key, out var cached)) return cached;
 
         BinaryIdentity id;
         try
@@ -93,7 +97,7 @@ public class OverlayDetectionService : IOverlayDetector
             // Clearing everything at 512 entries keeps memory bounded without LRU bookkeeping. The
             // next scans simply re-verify.
             if (IdentityCache.Count >= MaxCachedIdentities) IdentityCache.Clear();
-            IdentityCache[processPath] = id;
+            IdentityCache[key] = id;
         }
         return id;
     }
@@ -116,22 +120,24 @@ public class OverlayDetectionService : IOverlayDetector
         // The writable-subdirectory check runs first. For example, C:\Windows\Temp\x.exe contains
         // \windows\ but is still refused. A non-empty signer that missed the allowlist never takes
         // this branch.
+        // A protected root counts only at the top of its drive (C:\Windows\…), not as a folder
+        // of that name elsewhere.
         if (string.IsNullOrEmpty(signer) && !UserWritableWindowsSubdirs.Any(
                 d => normalized.Contains(d, StringComparison.OrdinalIgnoreCase))
             && ProtectedRoots.Any(
-                r => normalized.Contains(r, StringComparison.OrdinalIgnoreCase)))
+                r => normalized.IndexOf(r, StringComparison.OrdinalIgnoreCase) == 2))
             return "os_protected_catalog";
         return null;
     }
 
     /// <summary>
-    /// CN/O exact-match allowlist. Split the subject on commas, take CN= and
-    /// O= components, trim surrounding quotes and a trailing period before
+    /// CN/O exact-match allowlist. Split the subject on commas outside quoted
+    /// values, take CN= and O= components, trim surrounding quotes and a trailing period before
     /// comparing.
     /// </summary>
     internal static bool PublisherIsAllowlisted(string subject)
     {
-        foreach (var comp in subject.Split(','))
+        foreach (var comp in System.Text.RegularExpressions.Regex.Split(subject, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)"))
         {
             var trimmed = comp.Trim();
             var eq = trimmed.IndexOf('=');

@@ -58,8 +58,8 @@ public static class PendingUploadStore
     /// </summary>
     private static string PendingKeySidecarPath(string zipPath) => zipPath + ".key.new";
 
-    /// <summary>DPAPI-protect the session key into the sidecar; failures are ignored.</summary>
-    public static void WriteKeySidecar(string zipPath, byte[] sessionKey)
+    /// <summary>DPAPI-protect the session key into the sidecar; false when that failed.</summary>
+    public static bool WriteKeySidecar(string zipPath, byte[] sessionKey)
     {
         try
         {
@@ -69,9 +69,11 @@ public static class PendingUploadStore
             // The sidecar is overwritten without a temp file; if it fails, the bundle stays on
             // disk without a readable key and a later rekey returns false for it.
             File.WriteAllBytes(KeySidecarPath(zipPath), protectedBlob);
+            return true;
         }
         catch
         {
+            return false;
         }
     }
 
@@ -161,8 +163,11 @@ public static class PendingUploadStore
 
             // .key is tried first because it is canonical; .key.new covers a crash that happened
             // between the commit move and the key rename.
-            byte[]? plaintext = TryDecryptWith(container, TryReadKeySidecar(zipPath))
-                                ?? TryDecryptWith(container, TryReadPendingKeySidecar(zipPath));
+            byte[]? plaintext = TryDecryptWith(container, TryReadKeySidecar(zipPath));
+            // A bundle only .key.new opens has that key made canonical first, so writing the next
+            // .key.new below never overwrites the one key that opens it.
+            if (plaintext is null && (plaintext = TryDecryptWith(container, TryReadPendingKeySidecar(zipPath))) is not null)
+                File.Move(PendingKeySidecarPath(zipPath), KeySidecarPath(zipPath), overwrite: true);
             if (plaintext is null)
             {
                 return false; // left on disk for a future attempt
@@ -320,19 +325,23 @@ public static class PendingUploadStore
                     zipPath = TamperEvidentPackager.GetStagedZipPath(checkpoint, stagingDir);
                     // A normal scan that finished right before the crash already
                     // wrote its bundle — don't rebuild that one, just clean up.
-                    if (File.Exists(zipPath) && File.GetLastWriteTimeUtc(zipPath) >= File.GetLastWriteTimeUtc(checkpointPath))
+                    // One whose key sidecar is missing is rebuilt, as the key is still only here.
+                    if (File.Exists(zipPath) && File.Exists(KeySidecarPath(zipPath))
+                        && File.GetLastWriteTimeUtc(zipPath) >= File.GetLastWriteTimeUtc(checkpointPath))
                     {
                         try { Directory.Delete(dir, recursive: true); } catch { }
                         continue;
                     }
 
                     // The key sidecar is written to the path that PackageEncrypted returns, so the
-                    // bundle can be rekeyed later for upload.
-                    WriteKeySidecar(
+                    // bundle can be rekeyed later for upload. Without it the temp dir holds the only
+                    // key copy, so it is kept for another try.
+                    if (!WriteKeySidecar(
                         TamperEvidentPackager.PackageEncrypted(
                             checkpoint, sessionKey, stagingDir, dir,
                             new List<InputEvent>(), null, null, 50d, null), // no in-memory events at recovery
-                        sessionKey);
+                        sessionKey))
+                        throw new IOException("The recovered bundle's key sidecar could not be written.");
                     // If an earlier step throws, this zeroing is skipped and the key stays in
                     // memory until it is collected.
                     CryptographicOperations.ZeroMemory(sessionKey);

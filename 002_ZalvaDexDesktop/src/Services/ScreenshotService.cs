@@ -141,8 +141,9 @@ public sealed class ScreenshotService : IDisposable
             if (_disposed) { nullReason = CaptureNullReason.Disposed; return null; }
 
             // WGC retry: if the session died or was never created, try to
-            // re-initialize after the backoff period.
-            if (!_fseGlActive && _wgc != null && !_wgcInitialized && DateTime.UtcNow >= _nextWgcRetryAt)
+            // re-initialize after the backoff period, unless the cursor-capture
+            // override keeps it suspended and uninitialized.
+            if (!_fseGlActive && !_cursorCaptureDisabled && _wgc != null && !_wgcInitialized && DateTime.UtcNow >= _nextWgcRetryAt)
             {
                 try { _wgcInitialized = _wgc.Initialize(); }
                 catch { _wgcInitialized = false; }

@@ -184,6 +184,8 @@ public class SessionManager
             {
                 try
                 {
+                    // The temp staging fallback lives here too, and its bundles are no orphans.
+                    if (Path.GetFileName(dir) == StagingFolderName) continue;
                     // A directory holding both checkpoint.json and session.key can still be
                     // rebuilt, so it gets the longer BundleRetentionPolicy.RetryWindow cutoff. Any
                     // other directory is removed 24 h after creation.
@@ -995,15 +997,16 @@ public class SessionManager
 
         // Package evidence into the resolved staging dir.
         var (outputDir, stagingSource) = ResolveStagingDir();
-        Directory.CreateDirectory(outputDir);
-        if (stagingSource != StagingDirSource.Documents)
-            RecordScanFailure("StagingDir", new IOException(
-                "Documents did not resolve to a present folder; staged via "
-                + $"{stagingSource} instead."));
-
         string? zipPath = null;
         try
         {
+            // Inside the try, so a staging folder that can't be made still takes the teardown below.
+            Directory.CreateDirectory(outputDir);
+            if (stagingSource != StagingDirSource.Documents)
+                RecordScanFailure("StagingDir", new IOException(
+                    "Documents did not resolve to a present folder; staged via "
+                    + $"{stagingSource} instead."));
+
             // The packager receives the raw buffers alongside _session. All drain and analysis
             // steps above must finish before this call, because nothing is added to the buffers
             // after it.
@@ -1026,6 +1029,9 @@ public class SessionManager
             // On a packaging failure the server is still told whether a zip file ended up on disk,
             // based on the file actually existing rather than on which step threw.
             ReportBundlePackaged(BundleWasPackaged(zipPath, File.Exists));
+            // A failed stop is not in progress any more: a later call tries again.
+            lock (_stopLock)
+                _stopInProgress = false;
             throw;
         }
         finally

@@ -127,7 +127,7 @@ public static class UserPreferences
         {
             // The override path is used as given; its parent directory is created when missing, as
             // the default one is.
-            Directory.CreateDirectory(Path.GetDirectoryName(PreferencesPath)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(PreferencesPath))!);
             var json = System.Text.Json.JsonSerializer.Serialize(prefs);
             File.WriteAllText(PreferencesPath, json);
         }

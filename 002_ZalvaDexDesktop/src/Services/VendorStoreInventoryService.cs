@@ -345,10 +345,14 @@ public static class VendorStoreInventoryService
                 // stat size is not trusted.
                 if (bytes.Length > MaxStructuralFileBytes || bytes.Length > budget.Remaining)
                 {
-                    // Grew between stat and read — keep the hash and budget invariants whole.
+                    // Grew between stat and read — keep the hash and budget invariants whole. Within
+                    // the per-file cap, it is the remaining budget that it grew past.
+                    bool overCap = bytes.Length > MaxStructuralFileBytes;
+                    budget.Exhausted |= !overCap;
                     entry.SizeBytes = bytes.Length;
-                    entry.ContentStatus = "too_large";
-                    entry.ContentDetail = "grew past the capture cap between stat and read";
+                    entry.ContentStatus = overCap ? "too_large" : "budget_exhausted";
+                    entry.ContentDetail = overCap ? "grew past the capture cap between stat and read"
+                        : $"whole-scan capture budget of {MaxTotalCaptureBytes / 1024} KB is spent";
                     entry.Sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes));
                 }
                 else

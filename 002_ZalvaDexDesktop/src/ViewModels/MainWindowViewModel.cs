@@ -621,11 +621,12 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             {
                 try
                 {
-                    // The weapon timeline is fetched before Stop, while the manager is still
-                    // running; the status timer is disposed only after this await succeeds.
-                    await _sessionManager!.FetchWeaponTimelineAsync();
+                    // The status timer is disposed first, so a failure below can't leave it
+                    // ticking; the weapon timeline is fetched before Stop, while the manager is
+                    // still running.
                     _statusTimer?.Dispose();
                     _statusTimer = null;
+                    await _sessionManager!.FetchWeaponTimelineAsync();
 
                     // Stop runs on the thread pool because packaging the bundle is blocking work
                     // that would otherwise freeze the UI.

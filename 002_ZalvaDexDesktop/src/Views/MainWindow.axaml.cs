@@ -57,12 +57,13 @@ public partial class MainWindow : Window
     {
         if (!_closeApproved && DataContext is MainWindowViewModel vm)
         {
-            if (vm.HasUnfinishedBundleWork)
+            if (vm.HasUnfinishedBundleWork || vm.IsClosing)
             {
                 // Cancels this close so the window stays open while FinishThenCloseAsync drains
-                // work; the dispose below runs only on the later, approved close.
+                // work, and a second close during the drain too; the dispose below runs only on
+                // the later, approved close.
                 e.Cancel = true;
-                _ = FinishThenCloseAsync(vm);
+                if (!vm.IsClosing) _ = FinishThenCloseAsync(vm);
                 return;
             }
         }
@@ -72,12 +73,12 @@ public partial class MainWindow : Window
 
     private async Task FinishThenCloseAsync(MainWindowViewModel vm)
     {
-        // Set before the wait so the Close() below skips the unfinished-work check; clearing it
-        // would cancel the close again and loop.
-        _closeApproved = true;
         // Bounded, so a hang can't keep the window open forever.
         try { await vm.FinishBundleWorkAsync(CloseGrace); }
         catch { }
+        // Set after the wait, so a close pressed during it is cancelled, and before Close() so
+        // that close skips the unfinished-work check instead of cancelling itself again.
+        _closeApproved = true;
         Close();
     }
 

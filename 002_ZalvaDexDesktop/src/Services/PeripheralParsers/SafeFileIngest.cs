@@ -62,6 +62,8 @@ internal static class SafeFileIngest
                 DataSource = tempPath,
                 Mode = SqliteOpenMode.ReadOnly,
                 Cache = SqliteCacheMode.Private,
+                // Unpooled, so disposing closes the file and the delete below can remove it.
+                Pooling = false,
             };
             using var connection = new SqliteConnection(builder.ToString());
             connection.Open();

@@ -372,7 +372,10 @@ internal sealed class SteelSeriesGGDbParser : IPeripheralParser
             var settings = r.IsDBNull(1) ? null : r.GetString(1);
             if (string.IsNullOrEmpty(settings) || settings.Length > 16 * 1024 * 1024) { continue; }
 
-            var parsed = ParseMouseSettings(settings, deviceName);
+            MouseConfig? parsed;
+            // A malformed settings cell skips its row alone; the other rows are still read.
+            try { parsed = ParseMouseSettings(settings, deviceName); }
+            catch { continue; }
             if (parsed == null)
             {
                 continue;
@@ -393,8 +396,7 @@ internal sealed class SteelSeriesGGDbParser : IPeripheralParser
 
     private MouseConfig? ParseMouseSettings(string settingsJson, string? deviceName)
     {
-        // This parse is not caught here, so malformed JSON propagates out of ExtractMouseConfig
-        // and the WithReadOnlySqliteCopy callback.
+        // This parse is not caught here; ExtractMouseConfig skips the row whose cell fails it.
         using var doc = JsonDocument.Parse(settingsJson, SafeFileIngest.JsonOptions);
         var root = doc.RootElement;
         if (root.ValueKind != JsonValueKind.Object) { return null; }
