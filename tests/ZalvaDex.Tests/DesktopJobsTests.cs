@@ -172,7 +172,8 @@ public sealed class DesktopJobsTests : IAsyncLifetime
         }
         var parser = new ZalvaDex.Desktop.Services.PeripheralParsers.SteelSeriesGGDbParser();
 
-        Assert.Equal((800, "Prime"), (parser.TryParse(_dir)?.Cpi, parser.TryParse(_dir)?.Model));
+        var mouse = parser.TryParse(_dir);
+        Assert.Equal((800, "Prime"), (mouse?.Cpi, mouse?.Model));
         Assert.Equal("ok", parser.ExtractBindings(_dir).Status);
         Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => new FileInfo(fd).LinkTarget?.Contains("ktpac-sqlite-") == true);
     }
