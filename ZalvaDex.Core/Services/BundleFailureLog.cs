@@ -2,12 +2,11 @@ using System.Diagnostics;
 using ZalvaDex.Core.Models;
 using System.Text;
 using System.Text.Json;
-using TextIO = System.IO;
 
 namespace ZalvaDex.Core.Services;
 
 /// <summary>
-/// THMG-24 — On-disk capture of bundle-side failures (missing bundled file, pipe contact lost,
+/// On-disk capture of bundle-side failures (missing bundled file, pipe contact lost,
 /// etc.) with a 256 KB rotation budget.
 ///
 /// Records are appended as jsonl; when the file reaches MaxLogBytes it is rotated to a single
@@ -37,7 +36,7 @@ public static class BundleFailureLog
     }
 
     /// <summary>
-    /// THMG-89 slice 3 — Read-only tail of the on-disk jsonl. Returns events whose
+    /// Read-only tail of the on-disk jsonl. Returns events whose
     /// <c>LoggedAtUtc</c> is at/after the supplied cutoff, in chronological order, parsing
     /// the rotated file first then the live file. Never writes, never rotates.
     /// </summary>
@@ -84,14 +83,14 @@ public static class BundleFailureLog
         string[] lines;
         try
         {
-            if (!TextIO.File.Exists(path))
+            if (!File.Exists(path))
             {
                 return Array.Empty<string>();
             }
 
             // FileShare.ReadWrite lets this read proceed while the appender holds the file open.
-            using var fs = new TextIO.FileStream(path, TextIO.FileMode.Open, TextIO.FileAccess.Read, TextIO.FileShare.ReadWrite);
-            using var reader = new TextIO.StreamReader(fs);
+            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var reader = new StreamReader(fs);
             // Splitting on '\n' leaves a trailing empty element and any '\r', both filtered or
             // tolerated by the parser.
             lines = reader.ReadToEnd().Split('\n');
@@ -170,24 +169,24 @@ public static class BundleFailureLog
             var line = JsonSerializer.Serialize(record) + "\n";
             var bytes = Encoding.UTF8.GetBytes(line);
 
-            // THMG-48 — another handle may briefly hold the file, so a bounded
+            // Another handle may briefly hold the file, so a bounded
             // append retry (20/40/60/80 ms) instead of a single attempt. A persistent
             // refusal stays on the graceful-miss contract below.
             for (var attempt = 0; attempt < 5; attempt++)
             {
                 try
                 {
-                    using var fs = new TextIO.FileStream(
+                    using var fs = new FileStream(
                         path,
-                        TextIO.FileMode.Append,
-                        TextIO.FileAccess.Write,
-                        TextIO.FileShare.ReadWrite);
+                        FileMode.Append,
+                        FileAccess.Write,
+                        FileShare.ReadWrite);
                     // Whole record written in one call so a reader never sees half a line from
                     // this appender under normal conditions.
                     fs.Write(bytes, 0, bytes.Length);
                     return true;
                 }
-                catch (TextIO.IOException) when (attempt < 4)
+                catch (IOException) when (attempt < 4)
                 {
                     System.Threading.Thread.Sleep(20 * (attempt + 1));
                 }
@@ -224,14 +223,14 @@ public static class BundleFailureLog
     {
         try
         {
-            var info = new TextIO.FileInfo(path);
+            var info = new FileInfo(path);
             if (!info.Exists || info.Length < MaxLogBytes)
             {
                 return;
             }
 
             // A failed rotation is swallowed; the append proceeds on the existing file.
-            TextIO.File.Move(path, path + ".1", overwrite: true);
+            File.Move(path, path + ".1", overwrite: true);
         }
         catch
         {
