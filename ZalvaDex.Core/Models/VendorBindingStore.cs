@@ -34,7 +34,7 @@ public class VendorDeviceSettings
 /// <summary>
 /// One boolean read out of the bindings store. Only booleans whose keys name a
 /// SOCD mechanism are ever copied here: values are a security boundary
-/// (GOL-5298) and must never be persisted wholesale.
+/// and must never be persisted wholesale.
 /// </summary>
 public class VendorSettingReading
 {

@@ -4,7 +4,7 @@ namespace ZalvaDex.Core.Services;
 
 /// <summary>
 /// Turns the server's per-session aim-geometry windows into verdict
-/// findings (AIMGEOM-001).
+/// findings.
 ///
 /// The analyzer runs over the decoded window records carried in the session.
 /// Both findings it emits are Clean-severity observations.
@@ -12,7 +12,7 @@ namespace ZalvaDex.Core.Services;
 public static class AimGeometryAnalyzer
 {
     /// <summary>
-    /// The shortest burst analyzed/reported (AIMGEOM-002). Shorter windows are
+    /// The shortest burst analyzed/reported. Shorter windows are
     /// counted as retained but never reported.
     /// </summary>
     public const int MinReportableDurMs = 400;
@@ -30,7 +30,7 @@ public static class AimGeometryAnalyzer
 
         if (session.AimGeometryUnavailable)
         {
-            // AIMGEOM-001: a session the server could not read is reported as its
+            // A session the server could not read is reported as its
             // own finding and is not scored on aim geometry.
             flags.Add(new VerdictFlag
             {
@@ -64,7 +64,7 @@ public static class AimGeometryAnalyzer
             }
         }
 
-        // Only windows of at least MinReportableDurMs are reportable (AIMGEOM-002).
+        // Only windows of at least MinReportableDurMs are reportable.
         // A session whose windows are all shorter reports that nothing was reportable.
         int reportable = 0;
         // Starts at double.MaxValue so the first reportable window always sets it; it is only

@@ -3,7 +3,7 @@ using ZalvaDex.Core.Models;
 namespace ZalvaDex.Core.Services;
 
 /// <summary>
-/// THMG-78 CUT-2 — Sends the bundle-failure events recorded in the local log up to the wire,
+/// Sends the bundle-failure events recorded in the local log up to the wire,
 /// with a fixed delay between sends.
 ///
 /// <para><b>Read-only over the canonical log.</b> The flush only READS

@@ -26,7 +26,7 @@ public static class ClickCadenceAnalyzer
     const double MeanFloorMs = 100;
     const double MeanCeilingMs = 200;
 
-    /// <summary>Package 1's KTPFIRE-0008 threshold, unchanged.</summary>
+    /// <summary>A run whose interval CV is below this is metronomic.</summary>
     const double MetronomicCv = 0.05;
 
     /// <summary>Persistence is inert below this many qualifying runs. 0.7.6.0.0 fired on a

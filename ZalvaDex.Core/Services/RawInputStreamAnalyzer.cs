@@ -175,7 +175,7 @@ public static class RawInputStreamAnalyzer
 
     public const int MinRawMouseEvidence = 3;
 
-    /// <summary>(F) Binds that land an attack/crouch function on a wheel key.
+    /// <summary>Binds that land an attack/crouch function on a wheel key.
     /// Returns file: key->command findings. Only mwheelup/mwheeldown are scanned.</summary>
     public static List<string> FindWheelBinds(IReadOnlyDictionary<string, string> configContents)
     {
@@ -216,7 +216,7 @@ public static class RawInputStreamAnalyzer
         return findings;
     }
 
-    /// <summary>(G) Recoil injection: a line that fires (+attack) while rotating the view,
+    /// <summary>Recoil injection: a line that fires (+attack) while rotating the view,
     /// directly or through one level of alias expansion. When cl_pitchspeed is set, its
     /// smallest value is appended to each finding.</summary>
     public static List<string> FindRecoilScripts(IReadOnlyDictionary<string, string> configContents)
