@@ -62,19 +62,19 @@ public static class MeasuredChecks
         // A verdict that carries NO flags at all, or nothing but spanning codes, has told us
         // nothing about any one family: every family is reported NOT MEASURED, naming the
         // spanning codes, or verdict_absent when there are none.
-        var spanningAbsent = SpanningCatalog.Where(sc => present.Contains(sc.Check)).ToList();
-        // Spanning codes are the only codes counted in spanningAbsent, so equal counts mean every
+        var presentSpanning = SpanningCatalog.Where(sc => present.Contains(sc.Check)).ToList();
+        // Spanning codes are the only codes counted in presentSpanning, so equal counts mean every
         // present code is spanning, or there are none. Unrecognised codes break this: a verdict
         // holding only a code no catalog names skips this branch, and every family with no code of
         // its own is then reported measured.
-        if (present.Count == spanningAbsent.Count)
+        if (present.Count == presentSpanning.Count)
         {
             // With no spanning code present, each family cites verdict_absent alone; otherwise
             // each family cites every present spanning code, even ones that do not name it,
             // because the verdict said nothing per family.
-            var absent = spanningAbsent.Count == 0
+            var absent = presentSpanning.Count == 0
                 ? new[] { VerdictAbsent }
-                : spanningAbsent.Select(sc => sc.Check).ToArray();
+                : presentSpanning.Select(sc => sc.Check).ToArray();
             // Pinned families still get their build code appended here and keep Counted false, so
             // the uncounted family stays out of the fraction even when nothing was reported.
             return FamilyCatalog
@@ -94,8 +94,8 @@ public static class MeasuredChecks
             //
             // A spanning code is folded in ONLY when it says something about THIS family, and
             // the mapping rides the catalog itself (SpanningCatalog).
-            var loaded = codes.Where(present.Contains)
-                .Concat(spanningAbsent
+            var unmeasuredCodes = codes.Where(present.Contains)
+                .Concat(presentSpanning
                     .Where(sc => sc.Families.Contains(family, System.StringComparer.Ordinal))
                     .Select(sc => sc.Check))
                 .Concat(BuildUnmeasurable.TryGetValue(family, out var built)
@@ -104,9 +104,9 @@ public static class MeasuredChecks
                 .ToList();
             // Counted comes from CountedFamilies, which mirrors BuildUnmeasurable, so a pinned
             // family always lands NotMeasured and uncounted here, never Measured.
-            results.Add(loaded.Count == 0
-                ? new CheckResult(family, CheckState.Measured, loaded, CountedFamilies.Contains(family))
-                : new CheckResult(family, CheckState.NotMeasured, loaded, CountedFamilies.Contains(family)));
+            results.Add(unmeasuredCodes.Count == 0
+                ? new CheckResult(family, CheckState.Measured, unmeasuredCodes, CountedFamilies.Contains(family))
+                : new CheckResult(family, CheckState.NotMeasured, unmeasuredCodes, CountedFamilies.Contains(family)));
         }
         return results;
     }

@@ -45,7 +45,7 @@ public static class MouseMotionContextAnalyzer
 
         long heldSumDy = 0, heldSumAbsDy = 0, freeSumDy = 0, freeSumAbsDy = 0;
         int heldBuckets = 0, freeBuckets = 0;
-        var heldSpans = new List<double>();
+        var heldFlickRatios = new List<double>();
 
         foreach (var bucket in buckets)
         {
@@ -79,7 +79,7 @@ public static class MouseMotionContextAnalyzer
                 heldSumAbsDy += sumAbsDy;
                 // Flick profile: the bucket's largest single |dy| as a share of
                 // the bucket's net |Σdy|.
-                if (sumAbsDy > 0) heldSpans.Add(Math.Abs(bucket.MaxAbsDy) / (double)sumAbsDy);
+                if (sumAbsDy > 0) heldFlickRatios.Add(Math.Abs(bucket.MaxAbsDy) / (double)sumAbsDy);
             }
             else
             {
@@ -118,7 +118,7 @@ public static class MouseMotionContextAnalyzer
             HeldAbsDyPerSecond = Rate(heldSumAbsDy, heldSpanMs),
             HeldDirectionality = heldSumAbsDy > 0 ? (double)heldSumDy / heldSumAbsDy : 0,
             FreeDirectionality = freeSumAbsDy > 0 ? (double)freeSumDy / freeSumAbsDy : 0,
-            FlickRatioP50 = Median(heldSpans),
+            FlickRatioP50 = Median(heldFlickRatios),
             Cpi = cpi,
             WeaponSwitchCount = weaponSwitches,
             ZeroSampleBuckets = zeroBuckets,

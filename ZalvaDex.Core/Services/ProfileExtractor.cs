@@ -152,8 +152,7 @@ namespace ZalvaDex.Core.Services
         /// </summary>
         public static Dictionary<string, string> ExtractEnforcementCvars(Models.SessionData session)
         {
-            var (_, effective) = ParseCvars(session.GameConfigContents, EnforcementCvarAllowlist);
-            return effective;
+            return ParseCvars(session.GameConfigContents, EnforcementCvarAllowlist).Effective;
         }
 
         /// <summary>
@@ -162,8 +161,7 @@ namespace ZalvaDex.Core.Services
         /// </summary>
         public static Dictionary<string, string> ExtractAnalysisCvars(Models.SessionData session)
         {
-            var (_, effective) = ParseCvars(session.GameConfigContents, AnalysisCvarAllowlist);
-            return effective;
+            return ParseCvars(session.GameConfigContents, AnalysisCvarAllowlist).Effective;
         }
 
         private static void ExtractDisplay(Models.SessionData session, Models.ProfileExtract profile)

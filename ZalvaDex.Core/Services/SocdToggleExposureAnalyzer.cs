@@ -115,16 +115,16 @@ public static class SocdToggleExposureAnalyzer
                     var reading = device.SocdSettingReadings.FirstOrDefault(
                         r => string.Equals(r.Key, k, StringComparison.OrdinalIgnoreCase));
                     if (reading is null) return k + size;
-                    var on = reading.Enabled switch { true => "=ON", false => "=OFF", _ => $"=unresolved({reading.Shape})" };
+                    var state = reading.Enabled switch { true => "=ON", false => "=OFF", _ => $"=unresolved({reading.Shape})" };
                     // Only a decoded reading counts: an unresolved reading leaves anyResolved
                     // untouched, so one board reading OFF plus one unresolved yields Enabled
                     // false, not unknown.
-                    if (reading.Enabled is { } n1)
+                    if (reading.Enabled is { } enabled)
                     {
                         anyResolved = true;
-                        anyOn |= n1;
+                        anyOn |= enabled;
                     }
-                    return k + size + on;
+                    return k + size + state;
                 });
                 exposed.Add($"{store.Vendor}/{device.DeviceName ?? "unnamed device"}" +
                             (device.Connected ? " (connected)" : " (not connected)") + ": " + string.Join(", ", described));
