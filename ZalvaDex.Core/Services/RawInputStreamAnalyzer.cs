@@ -116,7 +116,7 @@ public static class RawInputStreamAnalyzer
         foreach (var e in events)
         {
             // Single notches only, in either direction.
-            if (e.Type == MouseEventType.Wheel && Math.Abs(e.WheelDelta) == 120)
+            if (e.Type == MouseEventType.Wheel && Math.Abs(e.WheelDelta) == WheelTurboAnalyzer.NotchDelta)
                 ts.Add(e.TimestampMs);
         }
         if (ts.Count < TurboMinNotches)
@@ -273,8 +273,8 @@ public static class RawInputStreamAnalyzer
 
                 // Skipped when every alias the line invoked was already reported as a
                 // recoil script itself.
-                bool direct = hit.All(a => recoilAliases.Contains(a));
-                if (!direct)
+                bool alreadyReported = hit.All(a => recoilAliases.Contains(a));
+                if (!alreadyReported)
                     findings.Add(Describe(file, line, pitchSpeed)
                         + " [via alias " + string.Join(",", hit) + "]");
             }
@@ -344,9 +344,9 @@ public static class RawInputStreamAnalyzer
                     ? words[2]
                     : string.Join(" ", words);
 
-                string? ignitionBody = ClassifyMacroLoopBody(body, owner, aliases);
-                if (ignitionBody != null)
-                    findings.Add($"{file}: {text.Trim()} [{ignitionBody}]");
+                string? loopReason = ClassifyMacroLoopBody(body, owner, aliases);
+                if (loopReason != null)
+                    findings.Add($"{file}: {text.Trim()} [{loopReason}]");
             }
         }
 
@@ -443,7 +443,7 @@ public static class RawInputStreamAnalyzer
 
     private static double? FindPitchSpeed(IReadOnlyDictionary<string, string> configContents)
     {
-        double? saturated = null;
+        double? minPitchSpeed = null;
         foreach (var (_, content) in configContents)
         {
             if (string.IsNullOrEmpty(content))
@@ -456,12 +456,12 @@ public static class RawInputStreamAnalyzer
                     && double.TryParse(toks[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var v))
                 {
                     // Track the SMALLEST value seen.
-                    if (saturated is null || v < saturated.Value)
-                        saturated = v;
+                    if (minPitchSpeed is null || v < minPitchSpeed.Value)
+                        minPitchSpeed = v;
                 }
             }
         }
-        return saturated;
+        return minPitchSpeed;
     }
 
     // ─────────────────────── grid quantum ───────────────────────

@@ -33,7 +33,7 @@ public static class RecoilControlSeparator
             return RecoilControlAssessment.Unmeasurable("no_fire_segmentation");
 
         // A bucket needs real mouse samples; without a usable grid there is no assessment.
-        if (context.MedianBucketSpanMs < 10.0)
+        if (context.MedianBucketSpanMs < MouseMotionContextAnalyzer.BucketFloorMs)
             return RecoilControlAssessment.Unmeasurable("no_bucket_grid");
 
         if (context.FireWindowCount < calibration.MinFireWindows)

@@ -111,7 +111,7 @@ public static class SocdCoalescenceAnalyzer
         var movement = MovementKeyResolver.Resolve(session);
         // A modal poll quantum is only trusted once at least 200 movement gaps fall inside the
         // 0.3–60 ms grid gate.
-        bool modalAvailable = CountGridGaps(events, movement) >= 200;
+        bool modalAvailable = CountGridGaps(events, movement) >= RawInputStreamAnalyzer.MinGapsForQuantum;
         // The quantum stays null when the gate is not met, and it can also come back null from the
         // modal analyzer.
         double? modalQuantum = modalAvailable ? RawInputStreamAnalyzer.ComputePollQuantumMs(events, movement) : null;

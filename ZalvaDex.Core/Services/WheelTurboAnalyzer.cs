@@ -19,7 +19,7 @@ namespace ZalvaDex.Core.Services;
 /// </summary>
 public static class WheelTurboAnalyzer
 {
-    private const int NotchDelta = 120;
+    internal const int NotchDelta = 120;
 
     public static void Compute(List<MouseEvent> events, DetectionSettings settings, List<WheelTurboBurst> output)
     {
