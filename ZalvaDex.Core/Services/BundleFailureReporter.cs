@@ -155,8 +155,6 @@ public static class BundleFailureReporter
     /// </summary>
     public static BundleFailureReport Project(BundleFailureRecord record)
     {
-        // Only whether a zip path was recorded is reported, never the path itself.
-        var zipPath = record.ZipPath;
         // Forces UTC kind so the round-trip "o" format carries a Z suffix whatever kind the
         // deserializer produced.
         var logged = DateTime.SpecifyKind(record.LoggedAtUtc, DateTimeKind.Utc);
@@ -165,7 +163,8 @@ public static class BundleFailureReporter
             Stage = StageWireName(record.Stage),
             LoggedAtUtc = logged.ToString("o", System.Globalization.CultureInfo.InvariantCulture),
             ExceptionType = TypeNameOf(record.ExceptionType),
-            ZipPathKnown = zipPath is { Length: > 0 },
+            // Only whether a zip path was recorded is reported, never the path itself.
+            ZipPathKnown = record.ZipPath is { Length: > 0 },
             MissingFileExtension = ExtensionOf(record.MissingFileName),
             MissingFileNameKnown = !string.IsNullOrWhiteSpace(record.MissingFileName),
             ExistedAtStop = record.ExistedAtStop,
