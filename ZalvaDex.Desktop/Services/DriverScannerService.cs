@@ -343,7 +343,7 @@ public class DriverScannerService : IDriverScanner
         {
             // The path is normalized first so that relative segments cannot pass the prefix
             // comparison.
-            var driverRoot = Path.GetFullPath(fullPath);
+            var normalizedPath = Path.GetFullPath(fullPath);
             var systemDrivers = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.System),
                 "drivers");
@@ -351,8 +351,8 @@ public class DriverScannerService : IDriverScanner
             var winDriverStore = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.Windows),
                 "System32", "DriverStore");
-            return driverRoot.StartsWith(systemDrivers, StringComparison.OrdinalIgnoreCase)
-                || driverRoot.StartsWith(winDriverStore, StringComparison.OrdinalIgnoreCase);
+            return normalizedPath.StartsWith(systemDrivers, StringComparison.OrdinalIgnoreCase)
+                || normalizedPath.StartsWith(winDriverStore, StringComparison.OrdinalIgnoreCase);
         }
         catch { return true; } // Can't determine — assume OK
     }

@@ -358,11 +358,11 @@ namespace ZalvaDex.Desktop.Services
             {
                 // text may be null here (the test path); the scanner is handed the null as is,
                 // while the second layer reads the file itself.
-                var file = ConfigBindSecurityScanner.ScanFiles(root, new[] { cfgPath }, text, MaxGateExecChainFiles,
+                var findings = ConfigBindSecurityScanner.ScanFiles(root, new[] { cfgPath }, text, MaxGateExecChainFiles,
                     out chainCapped);
                 // A finding returns before the second layer runs, so chainCapped matters only when
                 // the first layer found nothing.
-                if (file.Count > 0) return GateOutcome.Finding;
+                if (findings.Count > 0) return GateOutcome.Finding;
             }
             catch { /* the second layer stays armed below */ }
             // Second layer: the RawInputStreamAnalyzer recoil/macro-loop
@@ -372,9 +372,9 @@ namespace ZalvaDex.Desktop.Services
                 // If the first layer threw, chainCapped may still be false, so a failure in both
                 // layers reads as Clean.
                 text ??= Encoding.UTF8.GetString(SharedFileReader.ReadAllBytes(cfgPath));
-                var inner = new Dictionary<string, string> { [Path.GetFileName(cfgPath)] = text };
-                if (RawInputStreamAnalyzer.FindRecoilScripts(inner).Count > 0
-                    || RawInputStreamAnalyzer.FindMacroLoopScripts(inner).Count > 0)
+                var configContents = new Dictionary<string, string> { [Path.GetFileName(cfgPath)] = text };
+                if (RawInputStreamAnalyzer.FindRecoilScripts(configContents).Count > 0
+                    || RawInputStreamAnalyzer.FindMacroLoopScripts(configContents).Count > 0)
                     return GateOutcome.Finding;
             }
             catch { }

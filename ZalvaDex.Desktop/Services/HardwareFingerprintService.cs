@@ -155,10 +155,10 @@ public class HardwareFingerprintService : IHardwareFingerprinter
             status = "denied";
             detail = Describe(uae);
         }
-        catch (System.Security.SecurityException hex)
+        catch (System.Security.SecurityException sex)
         {
             status = "denied";
-            detail = Describe(hex);
+            detail = Describe(sex);
         }
         catch (Exception ex)
         {

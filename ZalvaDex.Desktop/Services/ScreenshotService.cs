@@ -251,10 +251,10 @@ public sealed class ScreenshotService : IDisposable
             // Tier 3: WGC monitor-capture fallback.
             if (finalCrop is null)
             {
-                var tf = TryMonitorFallback();
-                if (tf is not null)
+                var monitorCrop = TryMonitorFallback();
+                if (monitorCrop is not null)
                 {
-                    var (monitorSha, monitorHash) = HashSmallBitmap(tf);
+                    var (monitorSha, monitorHash) = HashSmallBitmap(monitorCrop);
                     var frameEval = _frozenGuard.Evaluate("wgc_monitor", monitorSha, monitorHash);
                     if (_frozenGuard.LastFrameWasNew)
                     {
@@ -267,13 +267,13 @@ public sealed class ScreenshotService : IDisposable
                         gameWindowCrop = null;
                         fullFrameBitmap?.Dispose();
                         fullFrameBitmap = null;
-                        finalCrop = tf;
+                        finalCrop = monitorCrop;
                         tierLabel = "wgc_monitor";
                         captureWasNewFrame = true;
                     }
                     else
                     {
-                        tf.Dispose();
+                        monitorCrop.Dispose();
                         sawStaleFrame = true;
                         if (frameEval == FrozenFrameAction.DropAndRecreate && _wgcMonitor is not null)
                         {
@@ -484,7 +484,7 @@ public sealed class ScreenshotService : IDisposable
         lock (_captureLock)
         {
             if (_disposed) return;
-            DecisionRearm();
+            _frozenGuard.RearmRecreateBudgets();
             // The WGC sessions are left alone in full-screen GL mode or with cursor capture
             // disabled, because they stay suspended in both cases. DXGI is always reinitialized.
             if (!_fseGlActive && !_cursorCaptureDisabled)
@@ -503,8 +503,6 @@ public sealed class ScreenshotService : IDisposable
             }
             _capture.ForceReinitialize();
         }
-
-        void DecisionRearm() => _frozenGuard.RearmRecreateBudgets();
     }
 
     private void MaybeForceRefreshWgcWindow()
@@ -609,10 +607,10 @@ public sealed class ScreenshotService : IDisposable
             // The crop is offset by the monitor origin so that window coordinates map into this
             // monitor's frame. The uncropped frame is always disposed in the finally block.
             var (originX, originY) = _wgcMonitor.MonitorOrigin;
-            var fw = DxgiCapture.CropToGameWindow(monitorFrame, originX, originY);
-            if (fw is null) return null;
-            if (IsFrameBlack(fw)) { fw.Dispose(); return null; }
-            return fw;
+            var windowCrop = DxgiCapture.CropToGameWindow(monitorFrame, originX, originY);
+            if (windowCrop is null) return null;
+            if (IsFrameBlack(windowCrop)) { windowCrop.Dispose(); return null; }
+            return windowCrop;
         }
         finally
         {
@@ -633,10 +631,10 @@ public sealed class ScreenshotService : IDisposable
             // Step sizes are about one thirtieth of each side, never below 1, so at most about 33
             // by 33 pixels are read. Example: a 1280x720 frame samples every 40th column and every
             // 22nd row.
-            int stride = Math.Max(1, frame.Height / 32);
+            int rowStep = Math.Max(1, frame.Height / 32);
             int pxStep = Math.Max(1, frame.Width / 32);
             byte* basePtr = (byte*)locked.Scan0;
-            for (int y = 0; y < frame.Height; y += stride)
+            for (int y = 0; y < frame.Height; y += rowStep)
             {
                 byte* row = basePtr + (long)y * locked.Stride;
                 for (int x = 0; x < frame.Width; x += pxStep)
@@ -658,14 +656,14 @@ public sealed class ScreenshotService : IDisposable
     /// PURE decision (testable seam): which token an all-tiers-NULL capture carries.
     /// </summary>
     internal static CaptureNullReason ResolveNoFrameReason(
-        bool gameIconic, bool staleEverywhere, CaptureNullReason primaryFailure)
+        bool gameIconic, bool anyTierStale, CaptureNullReason primaryFailure)
     {
         if (gameIconic)
             return CaptureNullReason.GameIconic;
 
         // Stale frames take precedence over the recorded failure reason. With no recorded reason
         // the result is WgcSourceMissing.
-        if (staleEverywhere) return CaptureNullReason.MonitorFrameStaleMismatch;
+        if (anyTierStale) return CaptureNullReason.MonitorFrameStaleMismatch;
 
         return primaryFailure == CaptureNullReason.None
             ? CaptureNullReason.WgcSourceMissing

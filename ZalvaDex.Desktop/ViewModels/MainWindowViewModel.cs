@@ -846,12 +846,11 @@ public partial class MainWindowViewModel : ViewModelBase, IDisposable
             }
             catch (Exception ex)
             {
-                var closeEx = ex;
                 // The stage and staging directory come from the detached manager, because
                 // _sessionManager was already cleared above.
                 var closeStage = mgr.StopFailureStage ?? BundleFailureStage.Unknown;
                 var closeWorkspace = mgr.StopStagingDir;
-                BundleFailureLog.Append(closeStage, AuthenticationService.ClientVersion, null, closeEx, null, null, closeWorkspace);
+                BundleFailureLog.Append(closeStage, AuthenticationService.ClientVersion, null, ex, null, null, closeWorkspace);
             }
         }
         finally

@@ -28,12 +28,11 @@ public partial class MainWindow : Window
         // Cap the window to the monitor work area so SizeToContent still grows with
         // content yet never overflows on a small screen. WorkingArea is in physical
         // pixels; RenderScaling converts it to logical units.
-        var wa = Screens?.Primary?.WorkingArea;
-        if (wa is { } work && RenderScaling > 0)
+        if (Screens?.Primary?.WorkingArea is { } work && RenderScaling > 0)
             MaxHeight = work.Height / RenderScaling - 8;
         // Let the view model ask for the set-password dialog.
-        if (DataContext is MainWindowViewModel legacyVm)
-            legacyVm.SetPasswordRequested += OnSetPasswordRequested;
+        if (DataContext is MainWindowViewModel vm)
+            vm.SetPasswordRequested += OnSetPasswordRequested;
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ internal sealed class LogitechGHubDbParser : IPeripheralParser
         // SafeFileIngest.WithReadOnlySqliteCopy runs the body against a connection
         // to a private copy of the database (copy size capped at 256 MiB). Blobs
         // that are empty or larger than 16 MiB are rejected.
-        var dbFields = SafeFileIngest.WithReadOnlySqliteCopy(path, conn =>
+        var settingsJson = SafeFileIngest.WithReadOnlySqliteCopy(path, conn =>
         {
             using var cmd = conn.CreateCommand();
             // Highest _id is taken as the newest settings snapshot; older rows are ignored.
@@ -79,13 +79,13 @@ internal sealed class LogitechGHubDbParser : IPeripheralParser
         }, 256L * 1024 * 1024);
 
         MouseConfig? parsed = null;
-        if (dbFields is not null)
+        if (settingsJson is not null)
         {
             try
             {
                 // The DB path is passed as SourceFile so the record points at the store, not at a
                 // settings.json.
-                parsed = LogitechGHubJsonParser.ParseSettingsJson(dbFields, path);
+                parsed = LogitechGHubJsonParser.ParseSettingsJson(settingsJson, path);
             }
             catch
             {
@@ -95,7 +95,7 @@ internal sealed class LogitechGHubDbParser : IPeripheralParser
 
         // Analog detail is computed from the raw text independently, so a blob that fails mouse
         // parsing can still report a keyboard.
-        var result = new DbScan(parsed, dbFields is null ? null : LogitechGHubJsonParser.AnalogKeyboardDetail(dbFields));
+        var result = new DbScan(parsed, settingsJson is null ? null : LogitechGHubJsonParser.AnalogKeyboardDetail(settingsJson));
         // Failed and empty scans are memoized too, so an unchanged unreadable file isn't reread.
         lock (_memoLock) _memo = (key, result);
         return result;

@@ -143,9 +143,9 @@ internal static class PeripheralParserRegistry
             {
                 try
                 {
-                    string? hid = parser.DetectHallEffectKeyboard(entry.Path);
+                    string? heDetail = parser.DetectHallEffectKeyboard(entry.Path);
                     // An empty string counts as no finding, the same as null.
-                    if (!string.IsNullOrEmpty(hid)) return hid;
+                    if (!string.IsNullOrEmpty(heDetail)) return heDetail;
                 }
                 catch { /* per-parser failures stay isolated; keep walking */ }
             }
