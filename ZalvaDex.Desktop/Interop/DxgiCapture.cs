@@ -556,13 +556,13 @@ public sealed class DxgiCapture : IDisposable
         // Intersect the game window with the frame we actually have. An empty
         // window rect, or one that overlaps the frame by less than half of its
         // area, is rejected.
-        long full = (long)(rect.Right - rect.Left) * (long)(rect.Bottom - rect.Top);
+        long full = (long)(rect.Right - rect.Left) * (rect.Bottom - rect.Top);
         int left = Math.Max(rect.Left, originX);
         int top = Math.Max(rect.Top, originY);
         // Frame bounds are in screen coordinates: origin plus bitmap size.
         int right = Math.Min(rect.Right, originX + frame.Width);
         int bottom = Math.Min(rect.Bottom, originY + frame.Height);
-        long ov = (long)Math.Max(0, right - left) * (long)Math.Max(0, bottom - top);
+        long ov = (long)Math.Max(0, right - left) * Math.Max(0, bottom - top);
         if (full <= 0 || ov * 2 < full)
             return null;
 

@@ -68,9 +68,9 @@ public class NetworkScannerService : INetworkScanner
                 return new ActiveConnection
                 {
                     LocalAddress = new IPAddress(row.dwLocalAddr).ToString(),
-                    LocalPort    = (int)NtoHs(row.dwLocalPort),
+                    LocalPort    = NtoHs(row.dwLocalPort),
                     RemoteAddress = remoteAddr.ToString(),
-                    RemotePort   = (int)NtoHs(row.dwRemotePort),
+                    RemotePort   = NtoHs(row.dwRemotePort),
                     OwnerPid     = (int)row.dwOwningPid,
                     OwnerProcess = GetProcessName(row.dwOwningPid),
                     State        = GetTcpStateName(row.dwState)
@@ -98,9 +98,9 @@ public class NetworkScannerService : INetworkScanner
                 return new ActiveConnection
                 {
                     LocalAddress  = new IPAddress(row.ucLocalAddr).ToString(),
-                    LocalPort     = (int)NtoHs(row.dwLocalPort),
+                    LocalPort     = NtoHs(row.dwLocalPort),
                     RemoteAddress = remoteAddr.ToString(),
-                    RemotePort    = (int)NtoHs(row.dwRemotePort),
+                    RemotePort    = NtoHs(row.dwRemotePort),
                     OwnerPid      = (int)row.dwOwningPid,
                     OwnerProcess  = GetProcessName(row.dwOwningPid),
                     State         = GetTcpStateName(row.dwState)

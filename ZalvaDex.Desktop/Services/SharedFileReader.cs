@@ -33,7 +33,6 @@ public static class SharedFileReader
     public static string HashSha256(string path)
     {
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        var hash = SHA256.HashData(fs);
-        return Convert.ToHexStringLower(hash);
+        return Convert.ToHexStringLower(SHA256.HashData(fs));
     }
 }

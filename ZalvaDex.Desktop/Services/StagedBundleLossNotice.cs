@@ -23,10 +23,9 @@ public static class StagedBundleLossNotice
         // An empty path means there is no log location, so there is nothing to report.
         if (string.IsNullOrEmpty(logPath))                                                            return null;
 
-        var now = nowUtc;
         // The later of the lookback start and the acknowledgement is used, so a player who
         // dismissed the notice is not shown the same failures again.
-        var since = now - Lookback;
+        var since = nowUtc - Lookback;
         if (acknowledgedUtc.HasValue && acknowledgedUtc.Value > since) since = acknowledgedUtc.Value;
 
         IReadOnlyList<BundleFailureRecord> records;

@@ -30,8 +30,7 @@ internal static class PeripheralParserRegistry
     {
         // Only the first claiming parser is reported, even when several would accept the same
         // software string.
-        IPeripheralParser? p = Parsers.FirstOrDefault(x => x.HandlesSoftware(software));
-        return p?.VendorName;
+        return Parsers.FirstOrDefault(x => x.HandlesSoftware(software))?.VendorName;
     }
 
     /// <summary>

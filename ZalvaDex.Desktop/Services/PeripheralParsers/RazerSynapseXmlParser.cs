@@ -148,10 +148,9 @@ internal sealed class RazerSynapseXmlParser : IPeripheralParser
         if (depth > MaxWalkDepth) return;
 
         // Check element tag name
-        string tag = el.LocalName;
         // InnerText concatenates all descendant text, so a matching key only parses cleanly when
         // the element holds just the value.
-        TryExtractTagOrAttr(tag, el.InnerText, config);
+        TryExtractTagOrAttr(el.LocalName, el.InnerText, config);
 
         // Check attributes too
         if (el.HasAttributes)
