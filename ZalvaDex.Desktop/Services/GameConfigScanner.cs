@@ -644,8 +644,8 @@ namespace ZalvaDex.Desktop.Services
                 {
                     try
                     {
-                        // A nonzero return is taken as failure and that instance is skipped.
-                        if (Interop.ProcessNameResolver.TryResolvePath((uint)p.Id, out var exePath) != 0)
+                        // Any return but Ok is taken as failure and that instance is skipped.
+                        if (Interop.ProcessNameResolver.TryResolvePath((uint)p.Id, out var exePath) != Interop.ProcessNameResolver.Status.Ok)
                             continue;
                         var exeDir = Path.GetDirectoryName(exePath);
                         if (exeDir is null) continue;

@@ -74,9 +74,9 @@ internal sealed class LogitechGHubDbParser : IPeripheralParser
             var bytes = (byte[])r["file"];
             // Same 16 MiB ceiling as the JSON parser's file read, so both sources accept the same
             // document sizes.
-            if (bytes.Length == 0 || bytes.Length > 16L * 1024 * 1024) return null;
+            if (bytes.Length == 0 || bytes.Length > SafeFileIngest.MaxConfigBytes) return null;
             return System.Text.Encoding.UTF8.GetString(bytes);
-        }, 256L * 1024 * 1024);
+        }, SafeFileIngest.MaxSqliteBytes);
 
         MouseConfig? parsed = null;
         if (settingsJson is not null)

@@ -44,7 +44,7 @@ internal sealed class LogitechGHubJsonParser : IPeripheralParser
     public MouseConfig? TryParse(string path)
     {
         // Null covers a missing, unreadable or over-16 MiB file; any of these yields no config.
-        var json = SafeFileIngest.ReadAllTextBounded(path, 16L * 1024 * 1024);
+        var json = SafeFileIngest.ReadAllTextBounded(path, SafeFileIngest.MaxConfigBytes);
         if (json is null) return null;
         return ParseSettingsJson(json, path);
     }
@@ -92,7 +92,7 @@ internal sealed class LogitechGHubJsonParser : IPeripheralParser
 
     public string? DetectHallEffectKeyboard(string path)
     {
-        var json = SafeFileIngest.ReadAllTextBounded(path, 16L * 1024 * 1024);
+        var json = SafeFileIngest.ReadAllTextBounded(path, SafeFileIngest.MaxConfigBytes);
         var analog = json is null ? null : AnalogKeyboardDetail(json);
         return analog is not null ? $"{VendorName}: {analog}" : null;
     }

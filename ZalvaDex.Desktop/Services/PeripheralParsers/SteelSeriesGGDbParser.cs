@@ -133,10 +133,10 @@ internal sealed class SteelSeriesGGDbParser : IPeripheralParser
 
             // The same 256 MiB cap is passed to the copy below, so oversize files are skipped
             // before any copy is attempted.
-            if (size > 256L * 1024 * 1024)
+            if (size > SafeFileIngest.MaxSqliteBytes)
             {
                 failure = "store_oversize";
-                failureDetail = $"{candidate} is {size} bytes, over the {256L * 1024 * 1024} cap";
+                failureDetail = $"{candidate} is {size} bytes, over the {SafeFileIngest.MaxSqliteBytes} cap";
                 continue;
             }
 
@@ -151,7 +151,7 @@ internal sealed class SteelSeriesGGDbParser : IPeripheralParser
 
                 var rows = TryReadDeviceRows(conn);
                 return new GgOne(ExtractMouseConfig(conn), ScanForHallEffectKeyboard(conn), rows);
-            }, 256L * 1024 * 1024);
+            }, SafeFileIngest.MaxSqliteBytes);
             // A null result means the copy or open failed. This file contributes nothing and the
             // scan continues with the next one.
             if (one == null)
