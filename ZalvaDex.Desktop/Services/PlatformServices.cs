@@ -136,7 +136,7 @@ public static class PlatformServices
         {
             return new NetworkScannerService();
         }
-        throw new PlatformNotSupportedException("Network scanning is Windows-only (Mac scope (B), pending tester).");
+        throw new PlatformNotSupportedException("Network scanning is Windows-only.");
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ public static class PlatformServices
         {
             return new DriverScannerService();
         }
-        throw new PlatformNotSupportedException("Driver scanning is Windows-only (Mac scope (B), pending tester).");
+        throw new PlatformNotSupportedException("Driver scanning is Windows-only.");
     }
 
     /// <summary>
@@ -163,7 +163,7 @@ public static class PlatformServices
         {
             return new UsbDeviceScannerService();
         }
-        throw new PlatformNotSupportedException("USB device scanning is Windows-only (Mac scope (B), pending tester).");
+        throw new PlatformNotSupportedException("USB device scanning is Windows-only.");
     }
 
     /// <summary>

@@ -77,7 +77,7 @@ public class SessionManager
     private const int RANDOM_MAX_MS = 180_000;          // 3min
     private int _screenshotCaptureAttempts;
     private int _screenshotCaptureNullReturns;
-    // B1: display-topology signature of the last diagnostic, for mid-session display-change detection.
+    // Display-topology signature of the last diagnostic, for mid-session display-change detection.
     private (int W, int H, bool ModeChanged, bool CoversMonitor) _lastDisplaySig;
     private bool _haveDisplaySig;
     private const int ExclusiveFullscreenBlindRun = 2;   // consecutive covered+blind captures ⇒ confident exclusive-fullscreen
@@ -1176,7 +1176,7 @@ public class SessionManager
             {
                 if (OperatingSystem.IsWindows())
                 {
-                    // B10: per-capture DisplayProbe.Snapshot() diagnostic — additive, observability only.
+                    // Per-capture DisplayProbe.Snapshot() diagnostic — additive, observability only.
                     var snap = DisplayProbe.Snapshot();
                     snap.Timestamp = DateTime.UtcNow;
                     snap.WasFresh = screenshot is not null;
@@ -1237,7 +1237,7 @@ public class SessionManager
                         }
                     }
 
-                    // B1: mid-session display-topology change detection.
+                    // Mid-session display-topology change detection.
                     var sig = (snap.DisplayWidth, snap.DisplayHeight, snap.ModeChanged, snap.GameWindowCoversMonitor);
                     // The first capture only records a signature. Later captures signal a
                     // display-mode change when width, height, ModeChanged or coverage differ from
